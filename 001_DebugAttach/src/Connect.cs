@@ -424,6 +424,27 @@ namespace DebugAttach
 		public void OnBeginShutdown(ref System.Array custom)
 		{
 		}
+
+		/// <summary>
+		///      Implements the OnStartupComplete method of the IDTExtensibility2 interface.
+		///      Receives notification that the host application has completed loading.
+		/// </summary>
+		/// <param term='custom'>Array of parameters that are host application specific.</param>
+		/// <seealso class='IDTExtensibility2' />
+		public void OnStartupComplete(ref System.Array custom)
+		{
+			// Selection changes ninch or unninch the command
+			goSelEvts = mApplicationObject.Events.SelectionEvents;
+			goSelChangeEvt = new _dispSelectionEvents_OnChangeEventHandler(OnChange);
+			goSelEvts.OnChange += goSelChangeEvt;
+
+			// All the commands, File.Exit among them; the listener hooks the same object
+			goCmdEvts = mApplicationObject.Events.get_CommandEvents("{00000000-0000-0000-0000-000000000000}", 0);
+			goCmdBEEvt = new _dispCommandEvents_BeforeExecuteEventHandler(BeforeExecute);
+			goCmdEvts.BeforeExecute += goCmdBEEvt;
+
+			fInitializeFinal();
+		}
 		
 		/// <summary>
 		///      Implements the QueryStatus method of the IDTCommandTarget interface.
@@ -594,6 +615,28 @@ namespace DebugAttach
 				fSetListener();
 			else
 				fCloseListener();
+		}
+
+		/// <summary>
+		/// Creates the enabled and disabled button pictures from the icons in the resources
+		/// </summary>
+		private void fCreateIcoDisps()
+		{
+			try
+			{
+				PICTDESC oEnDesc = new PICTDESC();
+				PICTDESC oDisDesc = new PICTDESC();
+				fGetimgDesc("DebugAttach.Icons", "Enabled", ref oEnDesc);
+				fGetimgDesc("DebugAttach.Icons", "Disabled", ref oDisDesc);
+
+				Guid oIID = typeof(IPictureDisp).GUID;
+				unsafe
+				{
+					OleCreatePictureIndirect(&oEnDesc, &oIID, true, ref goIcoEn);
+					OleCreatePictureIndirect(&oDisDesc, &oIID, true, ref goIcoDis);
+				}
+			}
+			catch{} // No pictures, the button keeps its caption
 		}
 
 		/// <summary>

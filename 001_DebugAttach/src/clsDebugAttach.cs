@@ -54,6 +54,10 @@ namespace DebugAttach
 		// Our Strings
 		private string kACADEXE = "acad.exe";
 		/// <summary>
+		/// Guid of the IDE's standard command set, which EnvDTE.Constants does not hold.
+		/// </summary>
+		private const string kStd97CmdID = "{5EFC7975-14BC-11CF-9B2B-00AA00573819}";
+		/// <summary>
 		/// fAddOutPutWin looks the pane up by this exact string first, so an existing pane with the
 		/// same name is reused rather than duplicated.
 		/// </summary>
@@ -93,6 +97,20 @@ namespace DebugAttach
 
 
 		/// <summary>
+		/// Hooks the command handler on the given CommandEvents and the design mode handler on the
+		/// debugger events; Connect.fSetListener calls it right after creating this object.
+		/// </summary>
+		public void fSetEvents(ref CommandEvents poCmdEvts)
+		{
+			goCmdBEEvt = new _dispCommandEvents_BeforeExecuteEventHandler(BeforeExecute);
+			poCmdEvts.BeforeExecute += goCmdBEEvt;
+
+			goDbgEvts = goDte.Events.DebuggerEvents;
+			goEntDesModeEvt = new _dispDebuggerEvents_OnEnterDesignModeEventHandler(OnEnterDesignMode);
+			goDbgEvts.OnEnterDesignMode += goEntDesModeEvt;
+		}
+
+		/// <summary>
 		/// Unhooks the command and debugger handlers from the given CommandEvents and from
 		/// goDbgEvts, then clears the delegate fields; Connect.fCloseListener calls it before
 		/// dropping this object.
@@ -128,12 +146,12 @@ namespace DebugAttach
 				// An unnamed command with ID 769 in the standard command set is replaced: command
 				// 255 of the same set is raised in its place, and the original is cancelled by
 				// setting flag.
-				if ( sName == null  && Guid == EnvDTE.Constants.vsStd97CmdID && ID == 769)
+				if ( sName == null  && Guid == kStd97CmdID && ID == 769)
 				{
 					object argIn=null, argOut=null;
 					// The assignments inside the call also overwrite the local Guid and ID
 					// parameters, which are not read afterwards.
-					goDte.Commands.Raise( Guid = EnvDTE.Constants.vsStd97CmdID, ID = 255, ref argIn, ref argOut );
+					goDte.Commands.Raise( Guid = kStd97CmdID, ID = 255, ref argIn, ref argOut );
 					flag = true;
 
 					return;
@@ -441,12 +459,12 @@ namespace DebugAttach
 			// The attach targets the first local process whose name contains acad.exe;
 			// gbWeAttached records that this object attached, so OnEnterDesignMode can report the
 			// detach.
-			foreach ( Process oCurProc in goDte.Debugger.LocalProcesses)
+			foreach ( Process oLocProc in goDte.Debugger.LocalProcesses)
 			{
-				if ( oCurProc.Name.IndexOf(kACADEXE) != -1)
+				if ( oLocProc.Name.IndexOf(kACADEXE) != -1)
 				{
 					fShowMsgInWindowPane("Attaching the debugger to acad.exe process");
-					oCurProc.Attach ();
+					oLocProc.Attach ();
 					gbWeAttached = true;
 					//Now we can start debugging
 					break;
