@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Drawing;
 using System.Threading;
+using Thread = System.Threading.Thread;
 using System.Reflection;
 using System.Collections;
 using System.ComponentModel;
@@ -72,6 +73,7 @@ namespace ArxAddInWiz7
 		private SolutionEvents                          solutionEvents = null;
 		private ProjectItemsEvents                      solutionItemsEvents = null;
 		private DocumentEvents                          documentEvents = null;
+		private CommandEvents                           commandEvents = null;
 		private _dispSolutionEvents_AfterClosingEventHandler    evtHdlr1 = null;
 		private _dispSolutionEvents_OpenedEventHandler          evtHdlr2 = null;
 		private _dispSolutionEvents_ProjectAddedEventHandler    evtHdlr3 = null;
@@ -1405,8 +1407,51 @@ namespace ArxAddInWiz7
 		#endregion
 
 		#region IDE Events
+		/// <summary>
+		/// Creates the IDE event objects and their handlers, then hooks them through
+		/// ReConnectIDEEvents; the command events are hooked once here.
+		/// </summary>
+		private void ConnectIDEEvents()
+		{
+			solutionEvents = mDte.Events.SolutionEvents;
+			solutionItemsEvents = mDte.Events.SolutionItemsEvents;
+			documentEvents = mDte.Events.get_DocumentEvents(null);
+			commandEvents = mDte.Events.get_CommandEvents("{00000000-0000-0000-0000-000000000000}", 0);
+
+			evtHdlr1 = new _dispSolutionEvents_AfterClosingEventHandler(OnAfterClosingSolution);
+			evtHdlr2 = new _dispSolutionEvents_OpenedEventHandler(OnOpenedSolution);
+			evtHdlr3 = new _dispSolutionEvents_ProjectAddedEventHandler(OnProjectAdded);
+			evtHdlr4 = new _dispSolutionEvents_ProjectRemovedEventHandler(OnProjectRemoved);
+			evtHdlr5 = new _dispSolutionEvents_ProjectRenamedEventHandler(OnProjectRenamed);
+			evtHdlr6 = new _dispProjectItemsEvents_ItemAddedEventHandler(OnItemAdded);
+			evtHdlr7 = new _dispProjectItemsEvents_ItemRemovedEventHandler(OnItemRemoved);
+			evtHdlr8 = new _dispDocumentEvents_DocumentSavedEventHandler(OnDocumentSaved);
+
+			commandEvents.BeforeExecute += new _dispCommandEvents_BeforeExecuteEventHandler(OnBeforeExecute);
+			commandEvents.AfterExecute += new _dispCommandEvents_AfterExecuteEventHandler(OnAfterExecute);
+
+			ReConnectIDEEvents();
+		}
+
+		/// <summary>
+		/// Unhooks every handler; nothing was hooked when the explorer was never loaded.
+		/// </summary>
 		private void DisconnectIDEEvents()
 		{
+			if (solutionEvents == null)
+				return;
+
+			solutionEvents.AfterClosing -= evtHdlr1;
+			solutionEvents.Opened -= evtHdlr2;
+			solutionEvents.ProjectAdded -= evtHdlr3;
+			solutionEvents.ProjectRemoved -= evtHdlr4;
+			solutionEvents.ProjectRenamed -= evtHdlr5;
+			solutionItemsEvents.ItemAdded -= evtHdlr6;
+			solutionItemsEvents.ItemRemoved -= evtHdlr7;
+			documentEvents.DocumentSaved -= evtHdlr8;
+
+			commandEvents.BeforeExecute -= new _dispCommandEvents_BeforeExecuteEventHandler(OnBeforeExecute);
+			commandEvents.AfterExecute -= new _dispCommandEvents_AfterExecuteEventHandler(OnAfterExecute);
 		}
 
         /// <summary>

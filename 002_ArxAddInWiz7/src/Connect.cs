@@ -1,6 +1,6 @@
 /*
  * Hosts the add-in inside the development environment. During UI setup it rebuilds a toolbar of
- * seven commands; QueryStatus enables them, and Exec dispatches each by full command name to a
+ * eight commands; QueryStatus enables them, and Exec dispatches each by full command name to a
  * wizard, gallery, tool window, update dialog, help topic, options page or about box. A background
  * thread calls ReConnectIDEEvents once a second. When the debugger launches a program and the
  * GenerateAcadRx setting is on, the dependency chain of the first active project is gathered
@@ -13,6 +13,7 @@ namespace ArxAddInWiz7
 	using Microsoft.Win32; 
 	using System.Runtime.InteropServices;
 	using System.Threading;
+	using Thread = System.Threading.Thread;
 	using Extensibility;
 	using EnvDTE;
 	using System.Diagnostics;
@@ -147,8 +148,9 @@ namespace ArxAddInWiz7
 					// 601 is also the bitmap resource loaded for the class explorer tab.
 					CreateAddInCommand(arxCommand, arxAddInToolBar, "QuamelioClassExplorer", "Autodesk Class Explorer...",	601);
 					CreateAddInCommand(arxCommand, arxAddInToolBar, "CodeGallery",		"Code Gallery...",						115);
+					CreateAddInCommand(arxCommand, arxAddInToolBar, "CodeFinder",		"Code Finder...",						116);
 					CreateAddInCommand(arxCommand, arxAddInToolBar, "LiveUpdate",		"LiveUpdate...",						120);
-					CreateAddInCommand(arxCommand, arxAddInToolBar, "ArxHelp",			"AddIn Help...",						117);
+					CreateAddInCommand(arxCommand, arxAddInToolBar, "ArxHelp",			"ARX Help...",							117);
 					CreateAddInCommand(arxCommand, arxAddInToolBar, "Config",			"AddIn Configuration...",				118);
 					CreateAddInCommand(arxCommand, arxAddInToolBar, "AboutBox",			"About ArxAddInWiz7...",				119);
 				}
@@ -159,6 +161,11 @@ namespace ArxAddInWiz7
 					System.Windows.Forms.MessageBox.Show(e.ToString(), "");
 				}
 
+			}
+			else
+			{
+				// Update check runs on every normal load, not during UI setup.
+				LiveUpdate();
 			}
 
 			// Started in every connect mode; it only ends when OnDisconnection aborts it.
@@ -255,6 +262,10 @@ namespace ArxAddInWiz7
 				{	
 					status = vsCommandStatus.vsCommandStatusSupported|vsCommandStatus.vsCommandStatusEnabled;
 				}
+				if (commandName == "ArxAddInWiz7.Connect.CodeFinder")
+				{
+					status = vsCommandStatus.vsCommandStatusSupported;
+				}
 				if (commandName == "ArxAddInWiz7.Connect.LiveUpdate")
 				{	
 					status = vsCommandStatus.vsCommandStatusSupported|vsCommandStatus.vsCommandStatusEnabled;
@@ -307,6 +318,12 @@ namespace ArxAddInWiz7
 					handled = galery.Exec(varIn, varOut);
 					return;
 				}
+				else if (commandName == "ArxAddInWiz7.Connect.CodeFinder")
+				{
+					CodeFinder codeFinder = new CodeFinder( mApplicationObject );
+					handled = codeFinder.Exec( varIn, varOut );
+					return;
+				}
 				else if (commandName == "ArxAddInWiz7.Connect.LiveUpdate")
 				{	
 					handled = true;
@@ -315,12 +332,84 @@ namespace ArxAddInWiz7
 				}
 				else if (commandName == "ArxAddInWiz7.Connect.ArxHelp")
 				{	
-					// This branch has no return, but nothing follows the if chain, so the effect
-					// is the same.
 					handled = true;
-					string path = mAddInInstance.SatelliteDllPath;
-					path = path.Substring(0, path.IndexOf("ArxAddInWiz7"));
-					HtmlHelp(IntPtr.Zero, path + "ArxWizardHelp.chm::HTML/IntegratedHelpFile.htm", HH_DISPLAY_TOPIC, 0);
+					String configName = "Autodesk/Wizards/ObjectARX/Helps/First";
+
+					// High bit of GetKeyState means the key is down. Shift picks the second help
+					// file and Ctrl the third; Shift wins when both are held.
+					if (((GetKeyState(VK_LSHIFT) & 0x8000) != 0) || ((GetKeyState(VK_RSHIFT) & 0x8000) != 0))
+						configName = "Autodesk/Wizards/ObjectARX/Helps/Second";
+					else if (((GetKeyState(VK_LCONTROL) & 0x8000) != 0) || ((GetKeyState(VK_RCONTROL) & 0x8000) != 0))
+						configName = "Autodesk/Wizards/ObjectARX/Helps/Third";
+
+					ConfigItemsLib.ConfigItems configIt = new ConfigItemsLib.ConfigItems();
+					String strVal = configIt.GetConfigItem(configName);
+					// With no help file configured, the user picks one and it is saved for later
+					// calls. Cancelling ends the command without showing help.
+					if ((strVal == null) || (strVal == ""))
+					{
+						MessageBox.Show("No help file configured. Please specify help file to use!"); 
+						OpenFileDialog dlgOpen = new OpenFileDialog();
+						dlgOpen.Multiselect = false;
+						dlgOpen.CheckFileExists = true;
+						dlgOpen.FileName = "arxref.chm";
+						dlgOpen.DefaultExt = "chm";
+						dlgOpen.AddExtension = true;
+						dlgOpen.Title = "Please select ObjectARX .chm help file.";
+						DialogResult dlgResult = dlgOpen.ShowDialog();
+						if (dlgResult != DialogResult.OK)
+							return;
+
+						configIt.SetConfigItem(configName, "", dlgOpen.FileName);
+						configIt.SaveConfigXMLFile();
+						strVal = dlgOpen.FileName;
+					}
+					try
+					{
+						String activeText = "";
+						Document document = mApplicationObject.ActiveDocument;
+						if (document != null && document.Type == "Text")
+						{
+							TextSelection txtSelection = (TextSelection)document.Selection;
+							if (txtSelection != null)
+							{
+								activeText = txtSelection.Text.Trim();
+								// With no selection, the word under the caret is selected to read
+								// it, and the caret is then put back where it was.
+								if ((activeText == null) || (activeText == ""))
+								{
+									VirtualPoint oPoint = txtSelection.ActivePoint;
+									int nCurrentPos = oPoint.AbsoluteCharOffset;
+									txtSelection.WordLeft(false, 1);
+									txtSelection.WordRight(true, 1);
+									activeText = txtSelection.Text.Trim();
+									txtSelection.MoveToAbsoluteOffset(nCurrentPos, false);
+								}
+							}
+						}
+						if ((activeText == null) || (activeText == ""))
+						{
+							HtmlHelp(IntPtr.Zero, strVal, (int)HH_DISPLAY_TOPIC, 0);
+						}
+						else
+						{
+							// The keyword goes to HtmlHelp as a null-terminated ANSI string in
+							// unmanaged memory. The buffer is one byte longer than the text to
+							// hold the terminator, and is freed once the call returns.
+							byte[] buffer = System.Text.Encoding.ASCII.GetBytes(activeText);
+							IntPtr tmpPtr = Marshal.AllocCoTaskMem(buffer.GetLength(0)+1);
+							for (int i = 0; i < buffer.GetLength(0); i++)
+								Marshal.WriteByte(tmpPtr, i, buffer[i]);
+							Marshal.WriteByte(tmpPtr, buffer.GetLength(0), 0);
+							HtmlHelp(IntPtr.Zero, strVal, (int)HH_DISPLAY_INDEX, (int)tmpPtr);
+							Marshal.FreeCoTaskMem(tmpPtr);
+						}
+					}
+					catch(Exception e)
+					{
+						MessageBox.Show(e.ToString());
+					}
+					return;
 				}
 				else if (commandName == "ArxAddInWiz7.Connect.Config")
 				{	
@@ -380,6 +469,52 @@ namespace ArxAddInWiz7
 
 			mClassExplorer.Visible = true;
 			mClassExplorer.SetFocus();
+		}
+
+		/// <summary>
+		/// Adds the named command, or finds it when it already exists, and puts its control on the
+		/// toolbar, and on the menu when one is given. The bitmap comes from the satellite DLL.
+		/// </summary>
+		protected void CreateAddInCommand(Microsoft.Office.Core.CommandBar menu, Microsoft.Office.Core.CommandBar toolbar, string name, string caption, int bitmapId)
+		{
+			Commands commands = mApplicationObject.Commands;
+			Command command = null;
+			try
+			{
+				// Lookup by full name throws when the command does not exist
+				command = commands.Item("ArxAddInWiz7.Connect." + name, 0);
+			}
+			catch
+			{}
+
+			if (command == null)
+			{
+				object[] contextGUIDS = new object[] { };
+				command = commands.AddNamedCommand(mAddInInstance, name, caption, caption, false, bitmapId, ref contextGUIDS,
+					(int)vsCommandStatus.vsCommandStatusSupported + (int)vsCommandStatus.vsCommandStatusEnabled);
+			}
+
+			command.AddControl(toolbar, toolbar.Controls.Count + 1);
+			if (menu != null)
+				command.AddControl(menu, menu.Controls.Count + 1);
+		}
+
+		/// <summary>
+		/// Makes an IPictureDisp of the bitmap through PICTDESC and OleCreatePictureIndirect.
+		/// </summary>
+		protected void CreateIPictureDispFromBitmap(ref stdole.IPictureDisp picture, ref Bitmap bitmap)
+		{
+			PICTDESC pictDesc = new PICTDESC();
+			pictDesc.cbSizeOfStruct = Marshal.SizeOf(typeof(PICTDESC));
+			pictDesc.picType = 1; // PICTYPE_BITMAP
+			pictDesc.hbitmap = (int)bitmap.GetHbitmap();
+			pictDesc.hpal = 0;
+
+			System.Guid iid = typeof(stdole.IPictureDisp).GUID;
+			unsafe
+			{
+				OleCreatePictureIndirect(&pictDesc, &iid, true, ref picture);
+			}
 		}
 
 		protected void RunLiveUpdate()
@@ -551,6 +686,22 @@ namespace ArxAddInWiz7
 			fs.Close();
 		}
 
+
+		/// <summary>
+		/// Each call removes the debugger handler before adding it back, so running this every
+		/// second from the refresh thread never leaves it registered twice.
+		/// </summary>
+		private void ReConnectIDEEvents()
+		{
+			if (debuggerEvents == null)
+			{
+				debuggerEvents = mApplicationObject.Events.DebuggerEvents;
+				evtHdlr0 = new _dispDebuggerEvents_OnEnterRunModeEventHandler(OnEnterRunMode);
+			}
+
+			debuggerEvents.OnEnterRunMode -= evtHdlr0;
+			debuggerEvents.OnEnterRunMode += evtHdlr0;
+		}
 
 		/// <summary>
 		/// Loops for the add-in's lifetime, calling ReConnectIDEEvents every second; exceptions are
