@@ -38,11 +38,13 @@ namespace Microsoft.VisualStudio.VCCodeModel
 		CodeElement Find(string Name);
 	}
 
-	/// <summary>A C++ class or struct.</summary>
-	public interface VCCodeClass : VCCodeElement
+	/// <summary>A C++ class or struct; CodeModel.CodeTypeFromFullName hands it out as a CodeType.</summary>
+	public interface VCCodeClass : VCCodeElement, CodeType
 	{
+		new string Name { get; set; }
+		new CodeElements Children { get; }
 		CodeElements Functions { get; }
-		CodeElements Bases { get; }
+		new CodeElements Bases { get; }
 		CodeFunction AddFunction(string Name, vsCMFunction Kind, object Type, object Position, vsCMAccess Access, object Location);
 	}
 
