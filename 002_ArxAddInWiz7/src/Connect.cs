@@ -64,26 +64,26 @@ namespace ArxAddInWiz7
 
 
         /// <summary>
-        /// Sequential layout passed by pointer to OleCreatePictureIndirect; every field is 32-bit.
+        /// Sequential layout passed by pointer to OleCreatePictureIndirect; the handles are pointer-sized.
         /// </summary>
         internal struct PICTDESC {
             public int cbSizeOfStruct;
             public int picType;
-            public int hbitmap;
-            public int hpal;
+            public IntPtr hbitmap;
+            public IntPtr hpal;
             public int reserved;
         }
 
         [System.Runtime.InteropServices.DllImport("kernel32.dll", EntryPoint="LoadLibrary")]
-        public static extern int LoadLibrary( string moduleName);
+        public static extern IntPtr LoadLibrary( string moduleName);
         [System.Runtime.InteropServices.DllImport("kernel32.dll", EntryPoint="FreeLibrary")]
-        public static extern bool FreeLibrary(int hModule);
+        public static extern bool FreeLibrary(IntPtr hModule);
         [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint="LoadBitmap")]
-        public static extern int LoadBitmap(int hInstance,IntPtr name);
+        public static extern IntPtr LoadBitmap(IntPtr hInstance,IntPtr name);
         [System.Runtime.InteropServices.DllImport("user32.dll")] 
 		public static extern short GetKeyState(int nVirtKey);
         [System.Runtime.InteropServices.DllImport("gdi32.dll", EntryPoint="DeleteObject")]
-        public static extern int DeleteObject(int hObject);
+        public static extern int DeleteObject(IntPtr hObject);
         [System.Runtime.InteropServices.DllImport("olepro32.dll", EntryPoint="OleCreatePictureIndirect", ExactSpelling=false, PreserveSig=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
         internal static extern unsafe int OleCreatePictureIndirect(PICTDESC* pictdesc, System.Guid* iidref, bool own, 
             ref stdole.IPictureDisp picdisp_ptr);
@@ -440,10 +440,10 @@ namespace ArxAddInWiz7
 				mClassExplorer = mApplicationObject.Windows.CreateToolWindow(mAddInInstance, "QuamelioClassExplorer.ClassExplorerCtrl", "Autodesk Class Explorer",
 					"{2A1D25A7-5B8A-4db2-8FCC-7BD4160E18C8}", ref mClassExplorerCtrl);
 				
-				int instance = LoadLibrary(mAddInInstance.SatelliteDllPath);
+				IntPtr instance = LoadLibrary(mAddInInstance.SatelliteDllPath);
 				// Loads bitmap resource 601 from the satellite DLL; the managed Bitmap copy is
 				// made before FreeLibrary unloads the module.
-				int bitmap = LoadBitmap(instance, (IntPtr)601);
+				IntPtr bitmap = LoadBitmap(instance, (IntPtr)601);
 
 				Bitmap pic = System.Drawing.Image.FromHbitmap((IntPtr)bitmap);
 				FreeLibrary(instance);
@@ -507,8 +507,8 @@ namespace ArxAddInWiz7
 			PICTDESC pictDesc = new PICTDESC();
 			pictDesc.cbSizeOfStruct = Marshal.SizeOf(typeof(PICTDESC));
 			pictDesc.picType = 1; // PICTYPE_BITMAP
-			pictDesc.hbitmap = (int)bitmap.GetHbitmap();
-			pictDesc.hpal = 0;
+			pictDesc.hbitmap = bitmap.GetHbitmap();
+			pictDesc.hpal = IntPtr.Zero;
 
 			System.Guid iid = typeof(stdole.IPictureDisp).GUID;
 			unsafe

@@ -26,7 +26,9 @@ namespace VisualStudio
 			Application.EnableVisualStyles();
 			Dte oDte = new Dte();
 			MainForm oForm = new MainForm(oDte);
-			SetUpMachine(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetFullPath(args.FirstOrDefault(a => a.EndsWith(".dll")) ?? "out/x/x.dll"))));
+			// The add-ins' folders lie in the install folder
+			string sAddIn = args.FirstOrDefault(a => a.EndsWith(".dll")) ?? AppDomain.CurrentDomain.BaseDirectory;
+			SetUpMachine(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetFullPath(sAddIn))));
 
 			List<AddInHost> addIns = args.Where(a => a.EndsWith(".dll")).Select(a => AddInHost.Load(oDte, a)).ToList();
 			string sSolution = args.FirstOrDefault(a => a.EndsWith(".sln"));
@@ -82,14 +84,15 @@ namespace VisualStudio
 		public static AddInHost Load(Dte oDte, string sPath)
 		{
 			string sFull = Path.GetFullPath(sPath);
-			string sRelative = sFull.StartsWith(Environment.CurrentDirectory + "/") ? sFull.Substring(Environment.CurrentDirectory.Length + 1) : sFull;
+			// An absolute path written with '\' would be taken as relative to the current folder
+			string sLoad = sFull.StartsWith(Environment.CurrentDirectory + "/") ? Dte.ToWindows(sFull.Substring(Environment.CurrentDirectory.Length + 1)) : sFull;
 			lock (sFolders)
 			{
 				if (sFolders.Count == 0)
 					AppDomain.CurrentDomain.AssemblyResolve += ResolveFromAddInFolders;
 				sFolders.Add(Path.GetDirectoryName(sFull));
 			}
-			Assembly oAssembly = Assembly.LoadFrom(Dte.ToWindows(sRelative));
+			Assembly oAssembly = Assembly.LoadFrom(sLoad);
 			ApplyDllMaps(oAssembly, sFull + ".config");
 			Type oConnect = oAssembly.GetTypes().First(t => typeof(IDTExtensibility2).IsAssignableFrom(t));
 			string sProgId = oConnect.GetCustomAttributes(typeof(ProgIdAttribute), false).Cast<ProgIdAttribute>().First().Value;
