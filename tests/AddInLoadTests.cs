@@ -36,7 +36,7 @@ namespace Tests
 				oBar.Left = 120;
 				oAddIn.Shutdown();
 				XmlDocument oXml = new XmlDocument();
-				oXml.Load(Path.Combine(oIde.Folder, "DebugAttach", "debugattach.xml"));
+				oXml.Load(Path.Combine("installs", "DebugAttach", "debugattach.xml"));
 				Assert.Equal("120", ((XmlElement)oXml.SelectSingleNode("/DebugAttach/DebugAttachLocation")).GetAttribute("Left"));
 				Assert.DoesNotContain(oIde.Dte.CommandBarsModel.Bars, b => b.Name == "ObjectARX DebugAttach");
 			}

@@ -1,10 +1,13 @@
 /*
- * Test helper: the IDE's stand-in with its model alone (no window), on a machine whose
+ * Test helper: the IDE's stand-in, its window never shown, on a machine whose
  * application-data folder is a temporary one. Add-ins load as the IDE loads them: DebugAttach from
  * a copy of its installed folder, through a relative path written with '\', ArxAddInWiz7 from the
- * tests' folder, where its data files are.
+ * tests' folder, where its data files are. Message boxes are closed as they open.
  */
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
 using System.Globalization;
 using System.IO;
 using System.Xml;
@@ -17,27 +20,70 @@ namespace Tests
 	{
 		public readonly Dte Dte = new Dte();
 		public readonly string Folder;
+		/// <summary>
+		/// The main window, never shown: it holds the IDE's own commands.
+		/// </summary>
+		public readonly MainForm Form;
+		/// <summary>
+		/// The captions of the message boxes the add-ins showed, which were closed at once.
+		/// </summary>
+		public readonly List<string> MessageBoxes = new List<string>();
+		private readonly Timer mBoxes = new Timer { Interval = 100 };
 
-		public Ide()
+		private readonly bool mFirstStart;
+
+		public Ide() : this(Path.Combine(Environment.CurrentDirectory, "installs", Guid.NewGuid().ToString("N")))
 		{
-			Folder = Path.Combine(Environment.CurrentDirectory, "installs", Guid.NewGuid().ToString("N"));
+			mFirstStart = true;
+			Registry.CurrentUser.DeleteSubKeyTree(AddInHost.PreloadAddinState, false);
+		}
+
+		/// <summary>
+		/// A new start of the IDE on the machine of another one.
+		/// </summary>
+		public Ide(string sFolder)
+		{
+			Form = new MainForm(Dte);
+			mBoxes.Tick += (s, e) =>
+			{
+				foreach (Form oBox in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+				{
+					MessageBoxes.Add(oBox.Text);
+					oBox.Close();
+				}
+			};
+			mBoxes.Start();
+			Folder = sFolder;
 			Directory.CreateDirectory(Folder);
 			Program.SetUpMachine(Environment.CurrentDirectory + "/..");
 			Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Shell Folders")
 				.SetValue("AppData", Path.Combine(Folder, "AppData"));
+			Dte.LoadCommandBars();
 		}
 
 		/// <summary>
-		/// DebugAttach, from a copy of out/DebugAttach in this IDE's folder.
+		/// Ends the IDE as its program does.
+		/// </summary>
+		public void Exit(params AddInHost[] addIns)
+		{
+			foreach (AddInHost oAddIn in addIns)
+				oAddIn.Shutdown();
+			Dte.SaveCommandBars();
+		}
+
+		/// <summary>
+		/// DebugAttach, from a copy of out/DebugAttach that all the tests share, since a process
+		/// loads an assembly once. Its saved state is dropped for a machine's first start.
 		/// </summary>
 		public AddInHost LoadDebugAttach()
 		{
 			string sInstalled = Path.Combine(Environment.CurrentDirectory, "..", "DebugAttach");
-			string sCopy = Path.Combine(Folder, "DebugAttach");
+			string sCopy = Path.Combine(Environment.CurrentDirectory, "installs", "DebugAttach");
 			Directory.CreateDirectory(sCopy);
-			foreach (string sFile in Directory.GetFiles(sInstalled))
-				if (!sFile.EndsWith(".xml"))
-					File.Copy(sFile, Path.Combine(sCopy, Path.GetFileName(sFile)));
+			foreach (string sFile in Directory.GetFiles(sInstalled).Where(f => !File.Exists(Path.Combine(sCopy, Path.GetFileName(f)))))
+				File.Copy(sFile, Path.Combine(sCopy, Path.GetFileName(sFile)));
+			if (mFirstStart)
+				File.Delete(Path.Combine(sCopy, "debugattach.xml"));
 			return AddInHost.Load(Dte, Path.Combine(sCopy, "DebugAttach.dll"));
 		}
 
@@ -58,23 +104,61 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// Opens a copy of the sample solution, which the jobs may change.
+		/// Opens a copy of the sample solution, which the jobs may change, with the acad.exe
+		/// stand-in where its ARX project looks for it. Pairs of attribute and value change the
+		/// ARX project's configuration.
 		/// </summary>
-		public void OpenSample()
+		public void OpenSample(params string[] arxConfiguration)
 		{
+			Directory.CreateDirectory(Path.Combine(Folder, "acad"));
+			File.Copy(Path.Combine(Environment.CurrentDirectory, "..", "acad", "acad.exe"), Path.Combine(Folder, "acad", "acad.exe"), true);
 			string sSample = Path.Combine(Environment.CurrentDirectory, "..", "..", "stubs", "Sample");
 			string sCopy = Path.Combine(Folder, "Sample");
 			foreach (string sFile in Directory.GetFiles(sSample, "*", SearchOption.AllDirectories))
 			{
 				string sTarget = Path.Combine(sCopy, sFile.Substring(sSample.Length + 1));
 				Directory.CreateDirectory(Path.GetDirectoryName(sTarget));
-				File.Copy(sFile, sTarget);
+				File.Copy(sFile, sTarget, true);
 			}
+			string sProject = Path.Combine(sCopy, "ArxProject", "ArxProject.vcproj");
+			XmlDocument oProject = new XmlDocument();
+			oProject.Load(sProject);
+			for (int i = 0; i < arxConfiguration.Length; i += 2)
+				((XmlElement)oProject.SelectSingleNode("/Project/Configuration")).SetAttribute(arxConfiguration[i], arxConfiguration[i + 1]);
+			oProject.Save(sProject);
 			Dte.SolutionModel.Open(Path.Combine(sCopy, "Sample.sln"));
+		}
+
+		public void Select(string sProject)
+		{
+			Dte.SelectProjects(new[] { Dte.SolutionModel.ProjectNamed(sProject) });
+		}
+
+		public void Run(string sCommand)
+		{
+			Dte.CommandsModel.Run(Dte.CommandsModel.Named(sCommand), null);
+		}
+
+		public string Pane(string sName)
+		{
+			return Dte.OutputWindow.Pane(sName).Text;
+		}
+
+		/// <summary>
+		/// Waits up to five seconds for what the debugger tells of a process's end.
+		/// </summary>
+		public bool WaitFor(Func<bool> oDone)
+		{
+			for (int i = 0; i < 50 && !oDone(); i++)
+				System.Threading.Thread.Sleep(100);
+			return oDone();
 		}
 
 		public void Dispose()
 		{
+			mBoxes.Stop();
+			foreach (System.Diagnostics.Process oAcad in System.Diagnostics.Process.GetProcessesByName("acad"))
+				oAcad.Kill();
 			try
 			{
 				Directory.Delete(Folder, true);

@@ -90,9 +90,9 @@ namespace VisualStudio
 			// The launch is told before the program runs, as the IDE starts it suspended
 			mMode = dbgDebugMode.dbgRunMode;
 			mDte.Events.DebuggerEvents.Fire("OnEnterRunMode", dbgEventReason.dbgEventReasonLaunchProgram);
-			System.Diagnostics.ProcessStartInfo oStart = new System.Diagnostics.ProcessStartInfo(oSettings.Command, oSettings.CommandArguments ?? "");
+			System.Diagnostics.ProcessStartInfo oStart = new System.Diagnostics.ProcessStartInfo(Dte.FromWindows(oSettings.Command), oSettings.CommandArguments ?? "");
 			oStart.UseShellExecute = false;
-			oStart.WorkingDirectory = oSettings.WorkingDirectory ?? Dte.ToWindows(Path.GetDirectoryName(oProject.FilePath));
+			oStart.WorkingDirectory = oSettings.WorkingDirectory != null ? Dte.FromWindows(oSettings.WorkingDirectory) : Path.GetDirectoryName(oProject.FilePath);
 			SysProcess oProcess;
 			try
 			{

@@ -151,6 +151,80 @@ namespace VisualStudio
 		}
 
 		/// <summary>
+		/// The IDE keeps the add-ins' named commands and command bars from one start to the next
+		/// in this file of the user's application-data folder.
+		/// </summary>
+		public static string CommandBarsFile
+		{
+			get
+			{
+				object oAppData = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Shell Folders").GetValue("AppData");
+				return Path.Combine(FromWindows((string)oAppData), "Microsoft", "VisualStudio", "7.1", "CommandBars.xml");
+			}
+		}
+
+		public void SaveCommandBars()
+		{
+			System.Xml.XmlDocument oDoc = new System.Xml.XmlDocument();
+			System.Xml.XmlElement oRoot = (System.Xml.XmlElement)oDoc.AppendChild(oDoc.CreateElement("CommandBars"));
+			foreach (CommandModel oCommand in CommandsModel.List.Where(c => c.AddInProgID != null))
+			{
+				System.Xml.XmlElement oElement = (System.Xml.XmlElement)oRoot.AppendChild(oDoc.CreateElement("Command"));
+				oElement.SetAttribute("name", oCommand.Name);
+				oElement.SetAttribute("guid", oCommand.Guid);
+				oElement.SetAttribute("id", oCommand.ID.ToString());
+				oElement.SetAttribute("buttonText", oCommand.ButtonText);
+				oElement.SetAttribute("tooltip", oCommand.Tooltip);
+				oElement.SetAttribute("addIn", oCommand.AddInProgID);
+			}
+			foreach (CommandBarModel oBar in CommandBarsModel.Bars.Where(b => !b.BuiltIn))
+			{
+				System.Xml.XmlElement oElement = (System.Xml.XmlElement)oRoot.AppendChild(oDoc.CreateElement("CommandBar"));
+				oElement.SetAttribute("name", oBar.Name);
+				oElement.SetAttribute("left", oBar.Left.ToString());
+				oElement.SetAttribute("top", oBar.Top.ToString());
+				oElement.SetAttribute("rowIndex", oBar.RowIndex.ToString());
+				foreach (ButtonModel oButton in oBar.Controls)
+				{
+					System.Xml.XmlElement oControl = (System.Xml.XmlElement)oElement.AppendChild(oDoc.CreateElement("Control"));
+					oControl.SetAttribute("command", oButton.Command.Name);
+					oControl.SetAttribute("caption", oButton.Caption);
+					oControl.SetAttribute("tooltip", oButton.TooltipText);
+				}
+			}
+			Directory.CreateDirectory(Path.GetDirectoryName(CommandBarsFile));
+			oDoc.Save(CommandBarsFile);
+		}
+
+		public void LoadCommandBars()
+		{
+			if (!File.Exists(CommandBarsFile))
+				return;
+			System.Xml.XmlDocument oDoc = new System.Xml.XmlDocument();
+			oDoc.Load(CommandBarsFile);
+			foreach (System.Xml.XmlElement oElement in oDoc.SelectNodes("/CommandBars/Command"))
+				CommandsModel.List.Add(new CommandModel(CommandsModel, oElement.GetAttribute("name"), oElement.GetAttribute("guid"), int.Parse(oElement.GetAttribute("id")),
+					oElement.GetAttribute("buttonText"), oElement.GetAttribute("tooltip"), oElement.GetAttribute("addIn")));
+			CommandsModel.NextId = CommandsModel.List.Select(c => c.ID + 1).DefaultIfEmpty(1).Max();
+			foreach (System.Xml.XmlElement oElement in oDoc.SelectNodes("/CommandBars/CommandBar"))
+			{
+				CommandBarModel oBar = new CommandBarModel(oElement.GetAttribute("name"));
+				oBar.Left = int.Parse(oElement.GetAttribute("left"));
+				oBar.Top = int.Parse(oElement.GetAttribute("top"));
+				oBar.RowIndex = int.Parse(oElement.GetAttribute("rowIndex"));
+				foreach (System.Xml.XmlElement oControl in oElement.SelectNodes("Control"))
+				{
+					ButtonModel oButton = new ButtonModel(CommandsModel.Named(oControl.GetAttribute("command")));
+					oButton.Caption = oControl.GetAttribute("caption");
+					oButton.TooltipText = oControl.GetAttribute("tooltip");
+					oBar.Controls.Add(oButton);
+				}
+				CommandBarsModel.Bars.Add(oBar);
+			}
+			CommandBarsModel.Changed();
+		}
+
+		/// <summary>
 		/// The project file holding that path, in any project of the solution.
 		/// </summary>
 		public SourceFile FindFile(string sPath)
@@ -200,15 +274,16 @@ namespace VisualStudio
 		public readonly string ButtonText;
 		public readonly string Tooltip;
 		/// <summary>
-		/// The add-in that takes QueryStatus and Exec, or null for the IDE's own commands.
+		/// The ProgID of the add-in that takes QueryStatus and Exec, null for the IDE's own
+		/// commands.
 		/// </summary>
-		public readonly AddInModel AddIn;
+		public readonly string AddInProgID;
 		/// <summary>
 		/// What the IDE does for its own commands.
 		/// </summary>
 		public Action<string> Action;
 
-		public CommandModel(CommandsModel oCommands, string sName, string sGuid, int id, string sButtonText, string sTooltip, AddInModel oAddIn)
+		public CommandModel(CommandsModel oCommands, string sName, string sGuid, int id, string sButtonText, string sTooltip, string sAddInProgID)
 		{
 			Commands = oCommands;
 			Name = sName;
@@ -216,7 +291,15 @@ namespace VisualStudio
 			ID = id;
 			ButtonText = sButtonText;
 			Tooltip = sTooltip;
-			AddIn = oAddIn;
+			AddInProgID = sAddInProgID;
+		}
+
+		/// <summary>
+		/// The loaded add-in of the command, or null.
+		/// </summary>
+		public AddInModel AddIn
+		{
+			get { return Commands.Dte.AddIns.FirstOrDefault(a => a.ProgID == AddInProgID && a.Connect != null); }
 		}
 
 		public override Type ComType { get { return typeof(Command); } }
@@ -230,8 +313,10 @@ namespace VisualStudio
 		{
 			get
 			{
-				if (AddIn == null)
+				if (AddInProgID == null)
 					return vsCommandStatus.vsCommandStatusSupported | vsCommandStatus.vsCommandStatusEnabled;
+				if (AddIn == null)
+					return vsCommandStatus.vsCommandStatusUnsupported;
 				vsCommandStatus eStatus = vsCommandStatus.vsCommandStatusUnsupported;
 				object oText = null;
 				((IDTCommandTarget)AddIn.Connect).QueryStatus(Name, vsCommandStatusTextWanted.vsCommandStatusTextWantedNone, ref eStatus, ref oText);
@@ -261,7 +346,7 @@ namespace VisualStudio
 		public const string Std97 = "{5EFC7975-14BC-11CF-9B2B-00AA00573819}";
 		public readonly Dte Dte;
 		public readonly List<CommandModel> List = new List<CommandModel>();
-		private int mNextId = 1;
+		public int NextId = 1;
 
 		public CommandsModel(Dte oDte) { Dte = oDte; }
 
@@ -304,7 +389,7 @@ namespace VisualStudio
 		public CommandModel AddNamedCommand(object oAddIn, string sName, string sButtonText, string sTooltip, bool bMsoButton, int iBitmap, ref object[] contextUIGUIDs, int iDisabledFlags)
 		{
 			AddInModel oOwner = (AddInModel)oAddIn;
-			CommandModel oCommand = new CommandModel(this, oOwner.ProgID + "." + sName, "{" + oOwner.ProgID.GetHashCode().ToString("X8") + "-0000-0000-0000-000000000000}", mNextId++, sButtonText, sTooltip, oOwner);
+			CommandModel oCommand = new CommandModel(this, oOwner.ProgID + "." + sName, "{" + oOwner.ProgID.GetHashCode().ToString("X8") + "-0000-0000-0000-000000000000}", NextId++, sButtonText, sTooltip, oOwner.ProgID);
 			List.Add(oCommand);
 			return oCommand;
 		}
@@ -340,8 +425,10 @@ namespace VisualStudio
 			if (Dte.Events.FireBeforeExecute(oCommand, oIn, oOut))
 				return;
 
-			if (oCommand.AddIn != null)
+			if (oCommand.AddInProgID != null)
 			{
+				if (oCommand.AddIn == null)
+					return;
 				bool bHandled = false;
 				((IDTCommandTarget)oCommand.AddIn.Connect).Exec(oCommand.Name, vsCommandExecOption.vsCommandExecOptionDoDefault, ref oIn, ref oOut, ref bHandled);
 			}

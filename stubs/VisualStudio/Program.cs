@@ -1,8 +1,9 @@
 /*
  * The IDE's stand-in: the program. It plays the installed machine (the registry values the
- * add-ins read), loads each add-in assembly named on the command line as the IDE does at a first
- * start (a setup connection, then the normal one), opens the solution named there, and shows the
- * main window. At exit each add-in gets OnBeginShutdown, then OnDisconnection.
+ * add-ins read), loads each add-in assembly named on the command line as the IDE does (a setup
+ * connection at the add-in's first start, then the normal one), opens the solution named there,
+ * and shows the main window. At exit each add-in gets OnBeginShutdown, then OnDisconnection, and
+ * the add-ins' commands and command bars are kept for the next start.
  *
  *     devenv.exe [add-in.dll ...] [solution.sln]
  */
@@ -30,6 +31,7 @@ namespace VisualStudio
 			string sAddIn = args.FirstOrDefault(a => a.EndsWith(".dll")) ?? AppDomain.CurrentDomain.BaseDirectory;
 			SetUpMachine(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetFullPath(sAddIn))));
 
+			oDte.LoadCommandBars();
 			List<AddInHost> addIns = args.Where(a => a.EndsWith(".dll")).Select(a => AddInHost.Load(oDte, a)).ToList();
 			string sSolution = args.FirstOrDefault(a => a.EndsWith(".sln"));
 			if (sSolution != null)
@@ -42,6 +44,7 @@ namespace VisualStudio
 
 			foreach (AddInHost oAddIn in addIns)
 				oAddIn.Shutdown();
+			oDte.SaveCommandBars();
 			Environment.Exit(0);
 		}
 
@@ -70,6 +73,7 @@ namespace VisualStudio
 		private readonly Type mConnectType;
 		public IDTExtensibility2 Connect;
 		private static readonly List<string> sFolders = new List<string>();
+		public const string PreloadAddinState = "Software\\Microsoft\\VisualStudio\\7.1\\PreloadAddinState";
 
 		private AddInHost(AddInModel oAddIn, Type oConnectType)
 		{
@@ -100,10 +104,17 @@ namespace VisualStudio
 			oDte.AddIns.Add(oAddIn);
 
 			AddInHost oHost = new AddInHost(oAddIn, oConnect);
-			oHost.Connect = oHost.NewConnect();
 			Array custom = new object[0];
-			oHost.Connect.OnConnection(oDte.Proxy, ext_ConnectMode.ext_cm_UISetup, oAddIn.Proxy, ref custom);
-			oHost.Connect.OnDisconnection(ext_DisconnectMode.ext_dm_UISetupComplete, ref custom);
+			// The first start of an add-in sets up its commands and command bars, which the IDE
+			// then keeps; it marks that done as the IDE does.
+			RegistryKey oPreload = Registry.CurrentUser.CreateSubKey(PreloadAddinState);
+			if (!1.Equals(oPreload.GetValue(sProgId)))
+			{
+				oHost.Connect = oHost.NewConnect();
+				oHost.Connect.OnConnection(oDte.Proxy, ext_ConnectMode.ext_cm_UISetup, oAddIn.Proxy, ref custom);
+				oHost.Connect.OnDisconnection(ext_DisconnectMode.ext_dm_UISetupComplete, ref custom);
+				oPreload.SetValue(sProgId, 1);
+			}
 
 			oHost.Connect = oHost.NewConnect();
 			oHost.Connect.OnConnection(oDte.Proxy, ext_ConnectMode.ext_cm_Startup, oAddIn.Proxy, ref custom);
