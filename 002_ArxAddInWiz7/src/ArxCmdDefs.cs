@@ -288,7 +288,7 @@ namespace ArxAddInWiz7
 					// Definition can exist a priori
 					
 					// a- Locate prototype
-					bool bFound=startPoint.FindPattern( "^\\s*ACED_ARXCOMMAND_ENTRY_AUTO\\s*\\(("+ appClassName+")\\)\\s*,[ \\t\\n\\r\\f\\v]*("+acmd.orgGroup.name+")\\s*,[ \\t\\n\\r\\f\\v]*("+acmd.orgInternationalName+")\\s*,\\s*[a-zA-Z_]*[a-zA-Z0-9_ \\f\\n\\r\\t\\v,|]*\\)\\s*$",
+					bool bFound=startPoint.FindPattern( "^\\s*ACED_ARXCOMMAND_ENTRY_AUTO\\s*\\(("+ appClassName+")\\s*,[ \\t\\n\\r\\f\\v]*("+acmd.orgGroup.name+")\\s*,[ \\t\\n\\r\\f\\v]*("+acmd.orgInternationalName+")\\s*,\\s*[a-zA-Z_]*[a-zA-Z0-9_ \\f\\n\\r\\t\\v,|]*\\)\\s*$",
 														(int)EnvDTE.vsFindOptions.vsFindOptionsRegularExpression,
 						ref endPoint,ref tr);
 														
@@ -364,13 +364,13 @@ namespace ArxAddInWiz7
 					// Definition can exist a priori
 					
 					// a- Locate prototype
-					bool bFound=startPoint.FindPattern( "^\\s*ACED_ADSSYMBOL_ENTRY_AUTO\\s*\\(("+ appClassName+")\\)\\s*,[ \\t\\n\\r\\f\\v]*("+acmd.orgSymbolName+")\\s*,[ \\t\\n\\r\\f\\v]*(true|false)\\s*\\)\\s*$",
+					bool bFound=startPoint.FindPattern( "^\\s*ACED_ADSSYMBOL_ENTRY_AUTO\\s*\\(("+ appClassName+")\\s*,[ \\t\\n\\r\\f\\v]*("+acmd.orgSymbolName+")\\s*,[ \\t\\n\\r\\f\\v]*(true|false)\\s*\\)\\s*$",
 														(int)EnvDTE.vsFindOptions.vsFindOptionsRegularExpression,
 														ref endPoint,ref tr);
 					// An ADS entry may use either macro form, so the command form is tried when
 					// the symbol form is not found.
 					if ( !bFound )
-						bFound=startPoint.FindPattern( "^\\s*ACED_ADSCOMMAND_ENTRY_AUTO\\s*\\(("+ appClassName+")\\)\\s*,[ \\t\\n\\r\\f\\v]*("+acmd.orgSymbolName+")\\s*,[ \\t\\n\\r\\f\\v]*(true|false)\\s*\\)\\s*$",
+						bFound=startPoint.FindPattern( "^\\s*ACED_ADSCOMMAND_ENTRY_AUTO\\s*\\(("+ appClassName+")\\s*,[ \\t\\n\\r\\f\\v]*("+acmd.orgSymbolName+")\\s*,[ \\t\\n\\r\\f\\v]*(true|false)\\s*\\)\\s*$",
 														(int)EnvDTE.vsFindOptions.vsFindOptionsRegularExpression,
 						ref endPoint,ref tr);
 														

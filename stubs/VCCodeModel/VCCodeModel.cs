@@ -45,7 +45,7 @@ namespace Microsoft.VisualStudio.VCCodeModel
 		new CodeElements Children { get; }
 		CodeElements Functions { get; }
 		new CodeElements Bases { get; }
-		CodeFunction AddFunction(string Name, vsCMFunction Kind, object Type, object Position, vsCMAccess Access, object Location);
+		VCCodeFunction AddFunction(string Name, vsCMFunction Kind, object Type, object Position, vsCMAccess Access, object Location);
 	}
 
 	/// <summary>A C++ function.</summary>

@@ -458,10 +458,10 @@ namespace VisualStudio
 			set
 			{
 				Tuple<SourceFile, ParsedFunction> oBody = Body;
-				string sText = value.Replace("\r\n", "\n");
-				if (!sText.EndsWith("\n"))
-					sText += "\n";
+				// Each line is indented one step further than the function
 				string sIndent = IndentAt(oBody.Item2.Start);
+				string sText = string.Join("", value.Replace("\r\n", "\n").TrimEnd('\n').Split('\n')
+					.Select(l => (l.Length > 0 ? sIndent + "\t" + l : l) + "\n"));
 				oBody.Item1.Buffer.Replace(oBody.Item2.BodyOpen + 1, oBody.Item2.BodyClose - oBody.Item2.BodyOpen - 1, "\n" + sText + sIndent);
 			}
 		}

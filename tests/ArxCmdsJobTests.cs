@@ -1,0 +1,69 @@
+/*
+ * Job A2: the command macros of a wizard-made project are read from acrxEntryPoint.cpp through the
+ * IDE stand-in's code model, changed as the commands editor changes them, and written back.
+ */
+using System;
+using System.IO;
+using System.Linq;
+using ArxAddInWiz7;
+using EnvDTE;
+using Xunit;
+
+namespace Tests
+{
+	[Collection("Settings")]
+	public class ArxCmdsJobTests
+	{
+		/// <summary>Opens ArxCmds' reading and writing to the tests.</summary>
+		private class TestArxCmds : ArxCmds
+		{
+			public TestArxCmds(_DTE oDte) : base(oDte) { }
+			public ArxCmdDefs Read() { ReadCommands(); return projectsDefs.Cast<ArxCmdDefs>().Single(d => d != null); }
+			public void Write() { WriteCommands(); }
+		}
+
+		[Fact]
+		public void EditedCommandsAreWrittenToTheEntryPoint()
+		{
+			using (Ide oIde = new Ide())
+			{
+				oIde.OpenSample();
+				oIde.Select("ArxProject");
+				TestArxCmds oCmds = new TestArxCmds(oIde.Dte.As<_DTE>());
+				ArxCmdDefs oDefs = oCmds.Read();
+				Assert.Equal("CArxProjectApp", ArxCmdDefs.appClassName);
+
+				ArxCmdGroup oGroup = oDefs.FindGroup("AdskSample");
+				ArxCmdData oDraw = oGroup.FindCommand("DrawCircle");
+				oDraw.internationalName = "DrawDisc";
+				oDraw.cmdState |= ArxCmdData.CommandState.Renamed;
+				ArxCmdData oList = oGroup.FindCommand("ListEntities");
+				oList.lockMode = ArxCmdData.LockingModeEnum.Exclusive_Write;
+				oList.cmdState |= ArxCmdData.CommandState.Modified;
+				ArxCmdData oNew = oGroup.AddCommand("_MyCommand1", "MyCommand1");
+				oNew.cmdState = ArxCmdData.CommandState.New;
+				ArxAdsData oArea = oDefs.FindAdsSymbol("circlearea");
+				oArea.cmdState |= ArxAdsData.CommandState.Deleted;
+				ArxAdsData oSymbol = new ArxAdsData(oDefs);
+				oSymbol.symbolName = "mysymbol1";
+				oSymbol.cmdState = ArxAdsData.CommandState.New;
+				oDefs.adsSymbols.Add(oSymbol);
+
+				oCmds.Write();
+
+				string sText = File.ReadAllText(Path.Combine(oIde.Folder, "Sample", "ArxProject", "acrxEntryPoint.cpp"));
+				Assert.Contains("\nACED_ARXCOMMAND_ENTRY_AUTO(CArxProjectApp, AdskSample, DrawDisc, DrawCircleLocal, ACRX_CMD_TRANSPARENT, NULL)\n", sText);
+				Assert.Contains("//----- AdskSample.DrawDisc command\n\tstatic void AdskSampleDrawDisc(void)", sText);
+				Assert.Contains("ACED_ARXCOMMAND_ENTRY_AUTO(CArxProjectApp, AdskSample, ListEntities, ListEntitiesLocal, ACRX_CMD_MODAL | ACRX_CMD_DOCEXCLUSIVELOCK | ACRX_CMD_USEPICKSET | ACRX_CMD_REDRAW, NULL)", sText);
+				Assert.DoesNotContain("ACED_ADSSYMBOL_ENTRY_AUTO(CArxProjectApp, circlearea", sText);
+				Assert.Contains("static int ads_circlearea(void)", sText);
+				Assert.Contains("ACED_ARXCOMMAND_ENTRY_AUTO(CArxProjectApp, AdskSample, _MyCommand1, MyCommand1, ACRX_CMD_TRANSPARENT, NULL)", sText);
+				Assert.Contains("//----- AdskSample._MyCommand1 command (do not rename)\n\tstatic void AdskSample_MyCommand1 () {\n\t\t// Add your code for command AdskSample._MyCommand1 here\n\t}", sText);
+				Assert.Contains("ACED_ADSSYMBOL_ENTRY_AUTO(CArxProjectApp, mysymbol1, false)", sText);
+				Assert.Contains("static int ads_mysymbol1 () {", sText);
+				// The deleted symbol's handler is left, and the user told so
+				Assert.Single(oIde.MessageBoxes);
+			}
+		}
+	}
+}
