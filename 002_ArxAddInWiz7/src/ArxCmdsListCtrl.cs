@@ -10,6 +10,7 @@ namespace ArxAddInWiz7
 {
 	using System;
 	using System.Drawing;
+	using System.Reflection;
 	using System.Windows.Forms;
 
 	public class ArxCmdsListCtrl : ListView
@@ -37,18 +38,25 @@ namespace ArxAddInWiz7
 		/// Set in OnMouseDown when the row was already selected, and consumed in OnMouseUp.
 		/// </summary>
 		private bool			goEdit;
+		private bool			bDoubleClicked;
 
 		public ArxCmdsListCtrl()
 		{
 			textBox = new ArxCmdsTextBoxCtrl();
 			textBox.BorderStyle = BorderStyle.None;
+			// The drop-down lists are placed for a single-line border around whole rows
 			comboListBox = new ArxCmdsComboListBoxCtrl();
+			comboListBox.BorderStyle = BorderStyle.FixedSingle;
+			comboListBox.IntegralHeight = false;
 			comboBox = new ArxCmdsComboCtrl(comboListBox);
 			checkListBox = new ArxCmdsCheckListBoxCtrl();
 			checkListBox.CheckOnClick = true;
+			checkListBox.BorderStyle = BorderStyle.FixedSingle;
+			checkListBox.IntegralHeight = false;
 			foreach (Control editor in new Control[] { textBox, comboBox, comboListBox, checkListBox })
 			{
 				editor.Visible = false;
+				editor.VisibleChanged += new EventHandler(editor_VisibleChanged);
 				Controls.Add(editor);
 			}
 
@@ -69,7 +77,8 @@ namespace ArxAddInWiz7
 		{
 			base.OnMouseUp(e);
 			ListViewItem item = GetItemAt(e.X, e.Y);
-			if (goEdit && item != null && item.Selected)
+			// The second click of a double-click opens no editor
+			if (goEdit && item != null && item.Selected && !bDoubleClicked)
 			{
 				// Deleted rows are grey and read-only
 				if (item.BackColor != Color.FromArgb(224, 224, 224))
@@ -80,11 +89,13 @@ namespace ArxAddInWiz7
 				}
 			}
 			goEdit = false;
+			bDoubleClicked = false;
 		}
 
 		protected override void OnDoubleClick(EventArgs e)
 		{
 			editTimer.Stop();
+			bDoubleClicked = true;
 			base.OnDoubleClick(e);
 		}
 
@@ -92,6 +103,26 @@ namespace ArxAddInWiz7
 		{
 			editTimer.Stop();
 			EditCell(editItem, editCol);
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing)
+				editTimer.Dispose();
+			base.Dispose(disposing);
+		}
+
+		/// <summary>
+		/// Mono keeps a ListView's own item area above the controls added to it, so a shown
+		/// editor's window is raised above it there; Windows needs nothing.
+		/// </summary>
+		private void editor_VisibleChanged(object sender, EventArgs e)
+		{
+			Control editor = (Control) sender;
+			Type xplatUI = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI");
+			if (editor.Visible && Type.GetType("Mono.Runtime") != null && xplatUI != null)
+				xplatUI.GetMethod("SetZOrder", BindingFlags.NonPublic | BindingFlags.Static)
+					.Invoke(null, new object[] { editor.Handle, IntPtr.Zero, true, false });
 		}
 
 		/// <summary>
@@ -173,7 +204,6 @@ namespace ArxAddInWiz7
 			}
 
 			editor.Show();
-			editor.BringToFront();
 			editor.Focus();
 		}
 
