@@ -18,7 +18,8 @@ namespace Tests
 		private class TestArxCmds : ArxCmds
 		{
 			public TestArxCmds(_DTE oDte) : base(oDte) { }
-			public ArxCmdDefs Read() { ReadCommands(); return projectsDefs.Cast<ArxCmdDefs>().Single(d => d != null); }
+			public ArxCmdDefs Read() { ReadCommands(); return projectsDefs.Cast<ArxCmdDefs>().FirstOrDefault(d => d != null); }
+			public ArxCmdDefs[] Defs { get { return projectsDefs.Cast<ArxCmdDefs>().ToArray(); } }
 			public void Write() { WriteCommands(); }
 		}
 
@@ -31,7 +32,7 @@ namespace Tests
 				oIde.Select("ArxProject");
 				TestArxCmds oCmds = new TestArxCmds(oIde.Dte.As<_DTE>());
 				ArxCmdDefs oDefs = oCmds.Read();
-				Assert.Equal("CArxProjectApp", ArxCmdDefs.appClassName);
+				Assert.Equal("CArxProjectApp", oDefs.appClassName);
 
 				ArxCmdGroup oGroup = oDefs.FindGroup("AdskSample");
 				ArxCmdData oDraw = oGroup.FindCommand("DrawCircle");
@@ -63,6 +64,42 @@ namespace Tests
 				Assert.Contains("static int ads_mysymbol1 () {", sText);
 				// The deleted symbol's handler is left, and the user told so
 				Assert.Single(oIde.MessageBoxes);
+			}
+		}
+
+		[Fact]
+		public void EachSelectedProjectIsWrittenWithItsOwnClass()
+		{
+			using (Ide oIde = new Ide())
+			{
+				oIde.OpenSample();
+				oIde.Dte.SelectProjects(new[] { "ArxProject", "ArxTools" }.Select(oIde.Dte.SolutionModel.ProjectNamed));
+				TestArxCmds oCmds = new TestArxCmds(oIde.Dte.As<_DTE>());
+				oCmds.Read();
+				foreach (ArxCmdDefs oDefs in oCmds.Defs)
+				{
+					ArxCmdData oCmd = ((ArxCmdGroup)oDefs.arxCommandGroups[0]).commands.Cast<ArxCmdData>().First();
+					oCmd.localizedName = "Changed";
+					oCmd.cmdState |= ArxCmdData.CommandState.Modified;
+				}
+				oCmds.Write();
+
+				Assert.Contains("(CArxProjectApp, AdskSample, DrawCircle, Changed,", File.ReadAllText(Path.Combine(oIde.Folder, "Sample", "ArxProject", "acrxEntryPoint.cpp")));
+				Assert.Contains("(CArxToolsApp, AdskTools, Measure, Changed,", File.ReadAllText(Path.Combine(oIde.Folder, "Sample", "ArxTools", "acrxEntryPoint.cpp")));
+			}
+		}
+
+		[Fact]
+		public void ProjectNotMadeByTheWizardIsLeftOut()
+		{
+			using (Ide oIde = new Ide())
+			{
+				oIde.OpenSample();
+				VisualStudio.TextBuffer oEntryPoint = oIde.Dte.SolutionModel.ProjectNamed("ArxTools").Files[0].Buffer;
+				oEntryPoint.SetText(oEntryPoint.Text.Replace("IMPLEMENT_ARX_ENTRYPOINT(CArxToolsApp)", ""));
+				oIde.Select("ArxTools");
+				Assert.Null(new TestArxCmds(oIde.Dte.As<_DTE>()).Read());
+				Assert.Equal(new[] { "" }, oIde.MessageBoxes);
 			}
 		}
 	}

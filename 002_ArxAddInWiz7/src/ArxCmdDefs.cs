@@ -11,10 +11,10 @@ namespace ArxAddInWiz7
 	{
 		public string projectName;
 		/// <summary>
-		/// Static, so every instance shares it, and it holds whatever the last LoadDefinitions call
-		/// found. ImplementDefinitions depends on it.
+		/// The application class that LoadDefinitions found in this project's file.
+		/// ImplementDefinitions depends on it.
 		/// </summary>
-		public static string appClassName;		
+		public string appClassName;		
 		public EnvDTE.Project project;
 		public ArrayList arxCommandGroups;
 		public ArrayList adsSymbols;

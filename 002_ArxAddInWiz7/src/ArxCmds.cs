@@ -372,7 +372,8 @@ namespace ArxAddInWiz7
 					VCCodeModel vcCodeModel = project.CodeModel as VCCodeModel ;
 					// The handler is looked up by its fully qualified name, appClassName::name.
 					// The name must therefore be built exactly as ImplCommandHandler built it.
-					CodeElement classElement = vcCodeModel.CodeElementFromFullName (ArxCmdDefs.appClassName + "::" + name).Item (1) ;
+					ArxCmdDefs cmdDefs = (dlg.cmdDblClick != null ? dlg.cmdDblClick.group.cmdDefs : dlg.adsDblClick.cmdDefs) ;
+					CodeElement classElement = vcCodeModel.CodeElementFromFullName (cmdDefs.appClassName + "::" + name).Item (1) ;
 					if (classElement != null)
 					{
 						VCCodeElement vcClassElement = classElement as VCCodeElement ;
