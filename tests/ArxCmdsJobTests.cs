@@ -59,7 +59,7 @@ namespace Tests
 				Assert.DoesNotContain("ACED_ADSSYMBOL_ENTRY_AUTO(CArxProjectApp, circlearea", sText);
 				Assert.Contains("static int ads_circlearea(void)", sText);
 				Assert.Contains("ACED_ARXCOMMAND_ENTRY_AUTO(CArxProjectApp, AdskSample, _MyCommand1, MyCommand1, ACRX_CMD_TRANSPARENT, NULL)", sText);
-				Assert.Contains("//----- AdskSample._MyCommand1 command (do not rename)\n\tstatic void AdskSample_MyCommand1 () {\n\t\t// Add your code for command AdskSample._MyCommand1 here\n\t}", sText);
+				Assert.Contains("//----- AdskSample._MyCommand1 command (do not rename)\n\tstatic void AdskSample_MyCommand1 () {\n// Add your code for command AdskSample._MyCommand1 here\n\t}", sText);
 				Assert.Contains("ACED_ADSSYMBOL_ENTRY_AUTO(CArxProjectApp, mysymbol1, false)", sText);
 				Assert.Contains("static int ads_mysymbol1 () {", sText);
 				// The deleted symbol's handler is left, and the user told so

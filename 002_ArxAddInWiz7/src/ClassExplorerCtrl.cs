@@ -208,6 +208,7 @@ namespace ArxAddInWiz7
 			this.categorySwitch.Size = new System.Drawing.Size(184, 16);
 			this.categorySwitch.TabIndex = 1;
 			this.categorySwitch.Text = "Group by Type";
+			this.categorySwitch.Checked = bCategoryDisplay;
 			this.categorySwitch.CheckedChanged += new System.EventHandler(this.categorySwitch_CheckedChanged);
 
 			// refreshControlButton

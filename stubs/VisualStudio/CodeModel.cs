@@ -131,13 +131,14 @@ namespace VisualStudio
 		/// <summary>
 		/// The spaces and tabs that start the line holding index.
 		/// </summary>
-		protected string IndentAt(int index)
+		protected string IndentAt(int index, TextBuffer oBuffer = null)
 		{
-			int iStart = Text.LastIndexOf('\n', Math.Max(0, index - 1)) + 1;
+			string sText = (oBuffer ?? SourceFile.Buffer).Text;
+			int iStart = sText.LastIndexOf('\n', Math.Max(0, index - 1)) + 1;
 			int iEnd = iStart;
-			while (iEnd < Text.Length && (Text[iEnd] == ' ' || Text[iEnd] == '\t'))
+			while (iEnd < sText.Length && (sText[iEnd] == ' ' || sText[iEnd] == '\t'))
 				iEnd++;
-			return Text.Substring(iStart, iEnd - iStart);
+			return sText.Substring(iStart, iEnd - iStart);
 		}
 	}
 
@@ -458,11 +459,12 @@ namespace VisualStudio
 			set
 			{
 				Tuple<SourceFile, ParsedFunction> oBody = Body;
-				// Each line is indented one step further than the function
-				string sIndent = IndentAt(oBody.Item2.Start);
-				string sText = string.Join("", value.Replace("\r\n", "\n").TrimEnd('\n').Split('\n')
-					.Select(l => (l.Length > 0 ? sIndent + "\t" + l : l) + "\n"));
-				oBody.Item1.Buffer.Replace(oBody.Item2.BodyOpen + 1, oBody.Item2.BodyClose - oBody.Item2.BodyOpen - 1, "\n" + sText + sIndent);
+				// The text goes in as it is, on lines of its own
+				string sText = value.Replace("\r\n", "\n");
+				if (!sText.EndsWith("\n"))
+					sText += "\n";
+				oBody.Item1.Buffer.Replace(oBody.Item2.BodyOpen + 1, oBody.Item2.BodyClose - oBody.Item2.BodyOpen - 1,
+					"\n" + sText + IndentAt(oBody.Item2.Start, oBody.Item1.Buffer));
 			}
 		}
 
