@@ -360,15 +360,23 @@ namespace VisualStudio
 					mEditors[oDocument] = oEditor;
 					oEditor.TextChanged += (s, e) =>
 					{
-						if (!mSyncing)
-							oDocument.Buffer.SetText(oEditor.Text);
+						if (mSyncing)
+							return;
+						mSyncing = true;
+						oDocument.Buffer.SetText(oEditor.Text);
+						oDocument.SelectionModel.Anchor = oDocument.SelectionModel.Active = oEditor.SelectionStart;
+						mSyncing = false;
 					};
 					oEditor.KeyDown += (s, e) =>
 					{
 						if (e.Control && e.KeyCode == Keys.S)
 							oDocument.Save("");
 					};
-					oDocument.Buffer.Changed += (s, e) => OnUi(() => ShowDocument(oDocument));
+					oDocument.Buffer.Changed += (s, e) =>
+					{
+						if (!mSyncing)
+							OnUi(() => ShowDocument(oDocument));
+					};
 				}
 				mSyncing = true;
 				if (oEditor.Text != oDocument.Buffer.Text)

@@ -178,6 +178,8 @@ namespace VisualStudio
 			{
 				string sOldName = mName;
 				mName = value;
+				if (Solution.StartupProject == sOldName)
+					Solution.StartupProject = value;
 				Dte.Events.SolutionEvents.Fire("ProjectRenamed", this, sOldName);
 			}
 		}
