@@ -89,7 +89,7 @@ namespace ArxAddInWiz7
             ref stdole.IPictureDisp picdisp_ptr);
 
         [DllImport("hhctrl.ocx")]
-        static extern bool HtmlHelp(IntPtr hwndCaller, string pszFile, int uCommand, int dwData);
+        static extern bool HtmlHelp(IntPtr hwndCaller, string pszFile, int uCommand, IntPtr dwData);
 		
 		/// <summary>
 		/// Built in OnConnection from the same three constants the options tree uses; keys are path
@@ -223,7 +223,7 @@ namespace ArxAddInWiz7
 				// help file is expected beside the add-in folder; without that folder name IndexOf
 				// returns -1 and Substring throws.
 				path = path.Substring(0, path.IndexOf("ArxAddInWiz7"));
-				HtmlHelp(IntPtr.Zero, path + "ArxWizardHelp.chm::HTML/HowToUseObjectARXWizard.htm", HH_DISPLAY_TOPIC, 0);
+				HtmlHelp(IntPtr.Zero, path + "ArxWizardHelp.chm::HTML/HowToUseObjectARXWizard.htm", HH_DISPLAY_TOPIC, IntPtr.Zero);
 			}
 
 		}
@@ -389,7 +389,7 @@ namespace ArxAddInWiz7
 						}
 						if ((activeText == null) || (activeText == ""))
 						{
-							HtmlHelp(IntPtr.Zero, strVal, (int)HH_DISPLAY_TOPIC, 0);
+							HtmlHelp(IntPtr.Zero, strVal, (int)HH_DISPLAY_TOPIC, IntPtr.Zero);
 						}
 						else
 						{
@@ -401,7 +401,7 @@ namespace ArxAddInWiz7
 							for (int i = 0; i < buffer.GetLength(0); i++)
 								Marshal.WriteByte(tmpPtr, i, buffer[i]);
 							Marshal.WriteByte(tmpPtr, buffer.GetLength(0), 0);
-							HtmlHelp(IntPtr.Zero, strVal, (int)HH_DISPLAY_INDEX, (int)tmpPtr);
+							HtmlHelp(IntPtr.Zero, strVal, (int)HH_DISPLAY_INDEX, tmpPtr);
 							Marshal.FreeCoTaskMem(tmpPtr);
 						}
 					}

@@ -83,6 +83,14 @@ namespace XmlConfigurator
 			node.InnerText = Convert.ToString(value, mUSCulture);
 		}
 
+		/// <summary>
+		/// The settings document, which the options page shows.
+		/// </summary>
+		public XmlDocument Document
+		{
+			get { return mDocument; }
+		}
+
 		public void Save()
 		{
 			mDocument.Save(mFileName);

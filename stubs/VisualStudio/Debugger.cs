@@ -1,10 +1,10 @@
 /*
  * The IDE's stand-in: the build and the debugger. Building writes each VC++ project's primary
  * output when all its listed files exist, and fails the project when one is missing. Debugging
- * starts the startup project's debugging command as a debugged process; processes of the machine
- * can be attached, terminated and detached. The debugger events tell the add-ins: run mode on a
- * launch or an attach, break mode, design mode when the last debugged process ends or is
- * detached.
+ * builds the solution, then starts the startup project's debugging command as a debugged process;
+ * processes of the machine can be attached, terminated and detached. The debugger events tell the
+ * add-ins: run mode on a launch or an attach, break mode, design mode when the last debugged
+ * process ends or is detached.
  */
 using System;
 using System.Collections;
@@ -84,6 +84,14 @@ namespace VisualStudio
 			if (oProject == null || oProject.Configurations.Count == 0 || oProject.Configurations[0].DebugSettingsModel.Command == null)
 			{
 				Output("Unable to start debugging: the startup project has no debugging command.");
+				return;
+			}
+			// The solution is built first; a failed build starts nothing
+			SolutionBuildModel oBuild = mDte.SolutionModel.SolutionBuild;
+			oBuild.Build(true);
+			if (oBuild.LastBuildInfo != 0)
+			{
+				Output("There were build errors: debugging does not start.");
 				return;
 			}
 			VCDebugSettingsModel oSettings = oProject.Configurations[0].DebugSettingsModel;
