@@ -87,18 +87,30 @@ namespace Tests
 			return AddInHost.Load(Dte, Path.Combine(sCopy, "DebugAttach.dll"));
 		}
 
+		public string SettingsFile
+		{
+			get { return Path.Combine(Folder, "AppData", "Autodesk", "ObjectARX Wizards for AutoCAD 2006", "settings.xml"); }
+		}
+
+		public static string Date(int iDaysAgo)
+		{
+			return DateTime.Today.AddDays(-iDaysAgo).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
+		}
+
 		/// <summary>
 		/// ArxAddInWiz7 from the tests' folder, for a user who checked for updates today, so that
-		/// its load asks nothing.
+		/// its load asks nothing. Pairs of path and value under Autodesk/Wizards/ObjectARX change
+		/// the user's settings.
 		/// </summary>
-		public AddInHost LoadArxAddInWiz7()
+		public AddInHost LoadArxAddInWiz7(params string[] settings)
 		{
-			string sSettings = Path.Combine(Folder, "AppData", "Autodesk", "ObjectARX Wizards for AutoCAD 2006", "settings.xml");
-			Directory.CreateDirectory(Path.GetDirectoryName(sSettings));
+			Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile));
 			XmlDocument oSettings = new XmlDocument();
 			oSettings.Load(Path.Combine(Environment.CurrentDirectory, "settings.xml"));
-			oSettings.SelectSingleNode("//LiveUpdate/LastTry").InnerText = DateTime.Today.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
-			oSettings.Save(sSettings);
+			oSettings.SelectSingleNode("//LiveUpdate/LastTry").InnerText = Date(0);
+			for (int i = 0; i < settings.Length; i += 2)
+				oSettings.SelectSingleNode("/Autodesk/Wizards/ObjectARX/" + settings[i]).InnerText = settings[i + 1];
+			oSettings.Save(SettingsFile);
 
 			return AddInHost.Load(Dte, Path.Combine(Environment.CurrentDirectory, "ArxAddInWiz7.dll"));
 		}

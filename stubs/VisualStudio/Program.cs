@@ -26,6 +26,10 @@ namespace VisualStudio
 		{
 			Application.EnableVisualStyles();
 			Dte oDte = new Dte();
+			// An add-in's fault in a window of its own is told in the Output window, as the IDE
+			// survives it
+			Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
+			Application.ThreadException += (s, e) => oDte.OutputWindow.Pane("Add-in errors").OutputString(e.Exception + "\n");
 			MainForm oForm = new MainForm(oDte);
 			// The add-ins' folders lie in the install folder
 			string sAddIn = args.FirstOrDefault(a => a.EndsWith(".dll")) ?? AppDomain.CurrentDomain.BaseDirectory;
