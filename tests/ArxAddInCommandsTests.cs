@@ -28,16 +28,6 @@ namespace Tests
 			return oDoc.SelectSingleNode("/Autodesk/Wizards/ObjectARX/" + sPath).InnerText;
 		}
 
-		private static void Pump(Func<bool> oDone)
-		{
-			for (int i = 0; i < 100 && !oDone(); i++)
-			{
-				Application.DoEvents();
-				System.Threading.Thread.Sleep(50);
-			}
-			Assert.True(oDone());
-		}
-
 		private static bool Handled(AddInHost oAddIn, string sCommand)
 		{
 			object oIn = null, oOut = null;
@@ -96,7 +86,7 @@ namespace Tests
 				oIde.Run("ArxAddInWiz7.Connect.LiveUpdate");
 				LiveUpdateDlg oDlg = Application.OpenForms.OfType<LiveUpdateDlg>().Last();
 				Label oStatus = oDlg.Controls.OfType<Label>().First();
-				Pump(() => oStatus.Text != "Looking for updates...");
+				Assert.True(Ide.WaitFor(() => oStatus.Text != "Looking for updates..."));
 				string sStatus = oStatus.Text;
 				oDlg.Close();
 				return sStatus;
@@ -221,7 +211,7 @@ namespace Tests
 			{
 				oIde.OpenSample();
 				AddInHost oAddIn = oIde.LoadArxAddInWiz7("GenerateAcadRx", "True");
-				Assert.True(oIde.WaitFor(() => oIde.Dte.Events.DebuggerEvents.HandlerCount("OnEnterRunMode") > 0));
+				Assert.True(Ide.WaitFor(() => oIde.Dte.Events.DebuggerEvents.HandlerCount("OnEnterRunMode") > 0));
 				oIde.Select("ArxProject");
 				oIde.Run("Debug.Start");
 
@@ -229,7 +219,7 @@ namespace Tests
 				string[] modules = File.ReadAllLines(Path.Combine(sDebug, "acad.rx"));
 				Assert.Equal(new[] { "DbxProject.dbx", "ArxProject.arx" }, modules.Select(m => m.Substring(m.LastIndexOf('\\') + 1)));
 				string sLog = Path.Combine(sDebug, "acad.log");
-				Assert.True(oIde.WaitFor(() => File.Exists(sLog) && File.ReadAllText(sLog).Contains("loads: " + modules[1])));
+				Assert.True(Ide.WaitFor(() => File.Exists(sLog) && File.ReadAllText(sLog).Contains("loads: " + modules[1])));
 				oIde.Run("Debug.StopDebugging");
 				oAddIn.Shutdown();
 			}

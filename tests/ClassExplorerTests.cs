@@ -17,16 +17,6 @@ namespace Tests
 	[Collection("Settings")]
 	public class ClassExplorerTests
 	{
-		private static void Pump(Func<bool> oDone)
-		{
-			for (int i = 0; i < 100 && !oDone(); i++)
-			{
-				Application.DoEvents();
-				System.Threading.Thread.Sleep(50);
-			}
-			Assert.True(oDone());
-		}
-
 		/// <summary>
 		/// Expands the child whose text starts so, and waits for its children.
 		/// </summary>
@@ -34,7 +24,7 @@ namespace Tests
 		{
 			TreeNode oNode = oParent.Nodes.Cast<TreeNode>().First(n => n.Text.StartsWith(sText));
 			oNode.Expand();
-			Pump(() => oNode.Nodes.Count == 0 || !oNode.Nodes[0].Text.StartsWith("Loading"));
+			Assert.True(Ide.WaitFor(() => oNode.Nodes.Count == 0 || !oNode.Nodes[0].Text.StartsWith("Loading")));
 			return oNode;
 		}
 
@@ -58,7 +48,7 @@ namespace Tests
 			oForm.Show();
 			oExplorer.LoadClassExplorer(oIde.Dte.As<_DTE>(), VisualStudio.Dte.ToWindows(Path.Combine(Environment.CurrentDirectory, "ArxAddInWiz7UI.dll")));
 			TreeView oTree = oExplorer.Controls.OfType<TreeView>().Single();
-			Pump(() => oTree.Nodes.Count == 3 && oTree.Nodes[0].Nodes.Count > 0 && !oTree.Nodes[0].Nodes[0].Text.StartsWith("Loading"));
+			Assert.True(Ide.WaitFor(() => oTree.Nodes.Count == 3 && oTree.Nodes[0].Nodes.Count > 0 && !oTree.Nodes[0].Nodes[0].Text.StartsWith("Loading")));
 			Assert.Equal(new[] { "ArxProject", "DbxProject", "ArxTools" }, oTree.Nodes.Cast<TreeNode>().Select(n => n.Text));
 			return oTree.Nodes[0];
 		}

@@ -95,8 +95,8 @@ namespace Tests
 				oIde.Run("Debug.StopDebugging");
 
 				Assert.Contains("Terminating AutoCAD...", oIde.Pane(Pane));
-				Assert.True(oIde.WaitFor(() => oIde.Pane(Pane).Contains("AutoCAD closed...")));
-				Assert.True(oIde.WaitFor(() => !new ProcessModel(null, id, "").IsRunning));
+				Assert.True(Ide.WaitFor(() => oIde.Pane(Pane).Contains("AutoCAD closed...")));
+				Assert.True(Ide.WaitFor(() => !new ProcessModel(null, id, "").IsRunning));
 				Assert.Equal(dbgDebugMode.dbgDesignMode, oIde.Dte.Debugger.CurrentMode);
 
 				oIde.Run("Debug.Start");
@@ -105,7 +105,7 @@ namespace Tests
 
 				oIde.Run("Debug.Start");
 				System.Diagnostics.Process.GetProcessById(oIde.Dte.Debugger.DebuggedProcesses.List.Single().ProcessID).Kill();
-				Assert.True(oIde.WaitFor(() => oIde.Pane(Pane).EndsWith("AutoCAD closed...")));
+				Assert.True(Ide.WaitFor(() => oIde.Pane(Pane).EndsWith("AutoCAD closed...")));
 			}
 		}
 

@@ -157,12 +157,16 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// Waits up to five seconds for what the debugger tells of a process's end.
+		/// Waits up to five seconds for what comes from other threads, handling the window
+		/// messages meanwhile.
 		/// </summary>
-		public bool WaitFor(Func<bool> oDone)
+		public static bool WaitFor(Func<bool> oDone)
 		{
-			for (int i = 0; i < 50 && !oDone(); i++)
-				System.Threading.Thread.Sleep(100);
+			for (int i = 0; i < 100 && !oDone(); i++)
+			{
+				Application.DoEvents();
+				System.Threading.Thread.Sleep(50);
+			}
 			return oDone();
 		}
 
