@@ -1,6 +1,6 @@
 /*
  * Hosts the add-in inside the development environment. During UI setup it rebuilds a toolbar of
- * eight commands; QueryStatus enables them, and Exec dispatches each by full command name to a
+ * eight commands; QueryStatus enables all but Code Finder, and Exec dispatches each by full name to a
  * wizard, gallery, tool window, update dialog, help topic, options page or about box. A background
  * thread calls ReConnectIDEEvents once a second. When the debugger launches a program and the
  * GenerateAcadRx setting is on, the dependency chain of the first active project is gathered
