@@ -113,12 +113,8 @@ namespace VisualStudio
 		public ProjectModel Project { get { return SourceFile.Project; } }
 		public ProjectItemModel ProjectItem { get { return SourceFile.Item; } }
 		public Dte DTE { get { return SourceFile.Project.Dte; } }
-		public vsCMInfoLocation InfoLocation { get { return vsCMInfoLocation.vsCMInfoLocationProject; } }
-		public string Language { get { return CodeModelLanguageConstants.vsCMLanguageVC; } }
 		public PointModel StartPoint { get { return SourceFile.Point(StartIndex, typeof(TextPoint)); } }
 		public PointModel EndPoint { get { return SourceFile.Point(EndIndex, typeof(TextPoint)); } }
-		public PointModel GetStartPoint(vsCMPart ePart) { return StartPoint; }
-		public PointModel GetEndPoint(vsCMPart ePart) { return EndPoint; }
 		public virtual ElementsModel Children { get { return new ElementsModel(this, () => new CodeElementModel[0]); } }
 
 		protected string Text { get { return SourceFile.Buffer.Text; } }
@@ -180,12 +176,10 @@ namespace VisualStudio
 
 		public override string Name { get { return Parsed.Name; } set { throw new NotSupportedException(); } }
 		public override vsCMElement Kind { get { return vsCMElement.vsCMElementClass; } }
-		public bool IsCodeType { get { return true; } }
 		protected override int StartIndex { get { return Parsed.Start; } }
 		protected override int EndIndex { get { return Parsed.BodyClose + 1; } }
 
 		public override ElementsModel Children { get { return Functions; } }
-		public ElementsModel Members { get { return Functions; } }
 
 		public ElementsModel Functions { get { return new ElementsModel(this, FunctionList); } }
 
@@ -343,7 +337,6 @@ namespace VisualStudio
 
 		public vsCMAccess Access { get { return Parsed.Access; } }
 		public bool IsVirtual { get { return Parsed.IsVirtual; } }
-		public bool IsShared { get { return Parsed.IsStatic; } }
 		public string TypeString { get { return Parsed.Type; } }
 		public string DeclarationText { get { return Parsed.DeclarationText; } }
 		public ElementsModel Parameters { get { return new ElementsModel(this, () => Parsed.Params.Select((p, i) => (CodeElementModel)new ParamElement(this, i)).ToList()); } }
@@ -537,7 +530,6 @@ namespace VisualStudio
 		public PointModel StartPoint { get { return mFile.Point(0, typeof(TextPoint)); } }
 		public PointModel EndPoint { get { return mFile.Point(mFile.Buffer.Text.Length, typeof(TextPoint)); } }
 		public ProjectItemModel Parent { get { return mFile.Item; } }
-		public string Language { get { return CodeModelLanguageConstants.vsCMLanguageVC; } }
 		public ElementsModel Classes { get { return new ElementsModel(this, () => mFile.Project.CodeModel.ClassesOf(mFile)); } }
 		public ElementsModel CodeElements { get { return new ElementsModel(this, () => mFile.Project.CodeModel.ElementsOf(mFile)); } }
 
@@ -561,7 +553,6 @@ namespace VisualStudio
 		public override Type ComType { get { return typeof(VCCodeModel); } }
 		public ProjectModel Parent { get { return mProject; } }
 		public Dte DTE { get { return mProject.Dte; } }
-		public string Language { get { return CodeModelLanguageConstants.vsCMLanguageVC; } }
 
 		/// <summary>
 		/// One handle per class, so the IDE hands out the same object each time.

@@ -79,10 +79,6 @@ namespace VisualStudio
 		public object CommandBars { get { return CommandBarsModel; } }
 		public WindowsModel Windows { get { return WindowsModel; } }
 		public WindowModel MainWindow { get { return WindowsModel.Main; } }
-		public string Name { get { return "Microsoft Development Environment"; } }
-		public string Version { get { return "7.10"; } }
-		public string FullName { get { return ToWindows(Assembly.GetExecutingAssembly().Location); } }
-		public string RegistryRoot { get { return "Software\\Microsoft\\VisualStudio\\7.1"; } }
 		public Dte DTE { get { return this; } }
 		public object ActiveSolutionProjects { get { return SelectedProjects.Cast<object>().ToArray(); } }
 		public DebuggerModel Debugger { get { return mDebugger ?? (mDebugger = new DebuggerModel(this)); } }
@@ -254,10 +250,7 @@ namespace VisualStudio
 
 		public override Type ComType { get { return typeof(AddIn); } }
 		public string Name { get { return ProgID.Split('.')[0]; } }
-		public string Description { get { return ProgID; } }
 		public Dte DTE { get { return Dte; } }
-		public bool Connected { get { return Connect != null; } }
-		public object Object { get { return Connect; } }
 
 		/// <summary>
 		/// The satellite DLL beside the add-in, in its own folder.
@@ -303,8 +296,6 @@ namespace VisualStudio
 		}
 
 		public override Type ComType { get { return typeof(Command); } }
-		public string LocalizedName { get { return Name; } }
-		public bool IsAvailable { get { return Status.HasFlag(vsCommandStatus.vsCommandStatusEnabled); } }
 
 		/// <summary>
 		/// Asks the add-in through QueryStatus; the IDE's own commands are always enabled.

@@ -165,7 +165,6 @@ namespace VisualStudio
 		public string FullName { get { return Dte.ToWindows(FilePath); } }
 		public string FileName { get { return FullName; } }
 		public string UniqueName { get { return Path.GetFileName(Path.GetDirectoryName(FilePath)) + "\\" + Path.GetFileName(FilePath); } }
-		public bool Saved { get { return true; } }
 		public object Object { get { return mVCProject; } }
 		public CodeModelModel CodeModel { get { return mVCProject != null ? CodeModelModel : null; } }
 		public ProjectItemsModel ProjectItems { get { return new ProjectItemsModel(this); } }
@@ -240,12 +239,9 @@ namespace VisualStudio
 
 		public override Type ComType { get { return typeof(ProjectItem); } }
 		public string Name { get { return Path.GetFileName(SourceFile.Buffer.FilePath); } }
-		public short FileCount { get { return 1; } }
-		public string get_FileNames(short index) { return SourceFile.WindowsPath; }
 		public string Kind { get { return EnvDTE.Constants.vsProjectItemKindPhysicalFile; } }
 		public ProjectModel ContainingProject { get { return SourceFile.Project; } }
 		public Dte DTE { get { return SourceFile.Project.Dte; } }
-		public bool Saved { get { return true; } }
 		public DocumentModel Document { get { return DTE.DocumentOf(SourceFile.Buffer); } }
 
 		public FileCodeModelModel FileCodeModel
@@ -296,7 +292,6 @@ namespace VisualStudio
 
 		public override Type ComType { get { return typeof(Configuration); } }
 		public string ConfigurationName { get { return mName; } }
-		public string PlatformName { get { return "Win32"; } }
 	}
 
 	public class SolutionBuildModel : Model
@@ -427,9 +422,6 @@ namespace VisualStudio
 
 		public override Type ComType { get { return typeof(VCProject); } }
 		public string Name { get { return mProject.Name; } }
-		public string ProjectFile { get { return mProject.FullName; } }
-		public string ProjectDirectory { get { return Dte.ToWindows(Path.GetDirectoryName(mProject.FilePath)) + "\\"; } }
-		public object Object { get { return mProject; } }
 
 		public object Configurations
 		{
@@ -466,7 +458,6 @@ namespace VisualStudio
 
 		public override Type ComType { get { return typeof(VCCLCompilerTool); } }
 		public string PreprocessorDefinitions { get { return mDefinitions; } }
-		public string ToolName { get { return "VCCLCompilerTool"; } }
 	}
 
 	public class VCDebugSettingsModel : Model

@@ -101,9 +101,6 @@ namespace VisualStudio
 
 		public int AbsoluteCharOffset { get { return Index + 1; } }
 		public int Line { get { return Buffer.LineOf(Index); } }
-		public int LineCharOffset { get { return Index - Buffer.Text.LastIndexOf('\n', Math.Max(0, Index - 1)) ; } }
-		public bool AtEndOfDocument { get { return Index >= Buffer.Text.Length; } }
-		public bool AtStartOfDocument { get { return Index == 0; } }
 
 		public PointModel CreateEditPoint()
 		{
@@ -208,11 +205,6 @@ namespace VisualStudio
 		public PointModel ActivePoint
 		{
 			get { return new PointModel(mDocument.Buffer, Active, typeof(VirtualPoint)) { Document = mDocument }; }
-		}
-
-		public PointModel AnchorPoint
-		{
-			get { return new PointModel(mDocument.Buffer, Anchor, typeof(VirtualPoint)) { Document = mDocument }; }
 		}
 
 		private void MoveTo(int index, bool bExtend)

@@ -228,8 +228,6 @@ namespace VisualStudio
 		public string FullName { get { return File.WindowsPath; } }
 		public string Path { get { return Dte.ToWindows(System.IO.Path.GetDirectoryName(Buffer.FilePath)) + "\\"; } }
 		public string Type { get { return "Text"; } }
-		public string Kind { get { return EnvDTE.Constants.vsDocumentKindText; } }
-		public bool Saved { get { return true; } }
 		public ProjectItemModel ProjectItem { get { return File.Item; } }
 		public WindowModel ActiveWindow { get { return Window; } }
 		public object Selection { get { return SelectionModel; } }
