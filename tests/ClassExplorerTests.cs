@@ -79,6 +79,19 @@ namespace Tests
 		}
 
 		[Fact]
+		public void RemovedClassLeavesTheTree()
+		{
+			using (Ide oIde = new Ide())
+			{
+				ClassExplorerCtrl oExplorer;
+				TreeNode oProject = Explore(oIde, false, out oExplorer);
+				oIde.Dte.SolutionModel.ProjectNamed("ArxProject").Files.First(f => f.Buffer.FilePath.EndsWith("MyEntity.h")).Item.Remove();
+				Assert.Equal(new[] { "CArxProjectApp" }, oProject.Nodes.Cast<TreeNode>().Select(n => n.Text));
+				oExplorer.Dispose();
+			}
+		}
+
+		[Fact]
 		public void GroupedMembersGoUnderTheirCategories()
 		{
 			using (Ide oIde = new Ide())

@@ -168,6 +168,9 @@ namespace ArxAddInWiz7
                 CodeType codeType = getProject().CodeModel.CodeTypeFromFullName(fullName);
                 if (codeType != null)
                     return (CodeElement)codeType;
+                // A root class that is not found is gone: looking it up from itself would not end
+                if (isRootClass())
+                    return null;
 
                 // Close to unbearable, however this method has been generalized for base classes
                 ArrayList parentList = new ArrayList();
