@@ -200,6 +200,12 @@ namespace Tests
 				Assert.Equal("GenerateAcadRx = True", oNode.Text);
 				oPage.OnOK();
 				Assert.Equal("True", Setting(oIde, "GenerateAcadRx"));
+
+				// One settings file: the help file set here is the one ARX Help opens
+				oTree.EditValue(oTree.Nodes[0].Nodes[0].Nodes[0].Nodes.Cast<TreeNode>().Single(n => n.Text == "Helps").Nodes[0]);
+				oTree.SaveText("/help/page.chm");
+				oPage.OnOK();
+				Assert.Contains("HtmlHelp: display topic /help/page.chm", NativeOutput.Capture(() => oIde.Run("ArxAddInWiz7.Connect.ArxHelp")));
 				oAddIn.Shutdown();
 			}
 		}

@@ -89,7 +89,7 @@ namespace Tests
 
 		public string SettingsFile
 		{
-			get { return Path.Combine(Folder, "AppData", "Autodesk", "ObjectARX Wizards for AutoCAD 2006", "settings.xml"); }
+			get { return Path.Combine(Folder, "AppData", "Autodesk", "Tools", "settings.xml"); }
 		}
 
 		public static string Date(int iDaysAgo)
@@ -104,6 +104,8 @@ namespace Tests
 		/// </summary>
 		public AddInHost LoadArxAddInWiz7(params string[] settings)
 		{
+			// ConfigItems keeps one document for the process: this machine's file is read anew
+			new ConfigItemsLib.ConfigItems().ConfigXMLDocument = null;
 			Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile));
 			XmlDocument oSettings = new XmlDocument();
 			oSettings.Load(Path.Combine(Environment.CurrentDirectory, "settings.xml"));

@@ -4,8 +4,8 @@
  * wizard, gallery, tool window, update dialog, help topic, options page or about box. A background
  * thread calls ReConnectIDEEvents once a second. When the debugger launches a program and the
  * GenerateAcadRx setting is on, the dependency chain of the first active project is gathered
- * recursively and written as acad.rx in the debug working folder. All settings go through one
- * XmlConfig, which is saved on shutdown and on disconnection.
+ * recursively and written as acad.rx in the debug working folder. The settings go through one
+ * XmlConfig, on ConfigItems' file, which is saved on shutdown and on disconnection.
  */
 namespace ArxAddInWiz7
 {

@@ -1,58 +1,31 @@
 /*
- * Typed settings store. The file is the user's application-data folder\company\product\
- * baseName.xml, made on first use from baseName.xml beside this assembly. Items are found by path
- * expressions such as ".//Autodesk/Wizards/ObjectARX/FirstTime". A node's type attribute gives
- * the type that ValueAt returns: bool, int or DateTime (written M/d/yyyy, US form); without it,
- * the text. SetValueAt stores a value as text and Save writes the file. Every instance on one file
- * shares one document, so a value set through one is read through the others.
+ * Typed settings store. The file is ConfigItems': the user's application-data folder\Autodesk\
+ * Tools\settings.xml, made on first use from the shipped settings.xml. Its document is static in
+ * ConfigItems, so every XmlConfig and every ConfigItems works on the same one. Items are found by
+ * path expressions such as ".//Autodesk/Wizards/ObjectARX/FirstTime". A node's type attribute
+ * gives the type that ValueAt returns: bool, int or DateTime (written M/d/yyyy, US form); without
+ * it, the text. SetValueAt stores a value as text and Save writes the file.
  */
 namespace XmlConfigurator
 {
 	using System;
-	using System.Collections;
 	using System.Globalization;
-	using System.IO;
 	using System.Xml;
-	using Microsoft.Win32;
+	using ConfigItemsLib;
 
 	public class XmlConfig
 	{
-		/// <summary>
-		/// The loaded documents by file name.
-		/// </summary>
-		private static Hashtable mDocuments = new Hashtable();
 		private static CultureInfo mUSCulture = new CultureInfo("en-US");
 
-		private string mFileName;
-		private XmlDocument mDocument;
+		private ConfigItems mItems = new ConfigItems();
 
+		/// <summary>
+		/// The names are those of the add-in; the file is ConfigItems' whatever they are.
+		/// </summary>
 		public XmlConfig(string company, string product, string baseName)
 		{
-			RegistryKey userKey = Registry.CurrentUser.OpenSubKey(
-				"Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Shell Folders");
-			string folder = userKey.GetValue("AppData") + "\\" + company + "\\" + product;
-			mFileName = folder + "\\" + baseName + ".xml";
-
-			lock (mDocuments)
-			{
-				mDocument = (XmlDocument) mDocuments[mFileName];
-				if (mDocument != null)
-					return;
-
-				if (!File.Exists(mFileName))
-				{
-					// The shipped file sits beside the add-in's assembly
-					string location = typeof(XmlConfig).Assembly.Location;
-					location = location.Substring(0, location.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
-					Directory.CreateDirectory(folder);
-					File.Copy(location + baseName + ".xml", mFileName);
-				}
-
-				mDocument = new XmlDocument();
-				mDocument.XmlResolver = null;
-				mDocument.Load(mFileName);
-				mDocuments[mFileName] = mDocument;
-			}
+			// Reading an item loads ConfigItems' document if nothing has yet
+			mItems.GetConfigItem("Autodesk/Wizards/ObjectARX/FirstTime");
 		}
 
 		/// <summary>
@@ -60,7 +33,7 @@ namespace XmlConfigurator
 		/// </summary>
 		public object ValueAt(string path)
 		{
-			XmlElement node = (XmlElement) mDocument.SelectSingleNode(path);
+			XmlElement node = (XmlElement) Document.SelectSingleNode(path);
 			string text = node.InnerText.Trim();
 			switch (node.GetAttribute("type"))
 			{
@@ -79,7 +52,7 @@ namespace XmlConfigurator
 		/// </summary>
 		public void SetValueAt(string path, object value)
 		{
-			XmlNode node = mDocument.SelectSingleNode(path);
+			XmlNode node = Document.SelectSingleNode(path);
 			node.InnerText = Convert.ToString(value, mUSCulture);
 		}
 
@@ -88,12 +61,12 @@ namespace XmlConfigurator
 		/// </summary>
 		public XmlDocument Document
 		{
-			get { return mDocument; }
+			get { return mItems.ConfigXMLDocument; }
 		}
 
 		public void Save()
 		{
-			mDocument.Save(mFileName);
+			mItems.SaveConfigXMLFile();
 		}
 	}
 }
