@@ -157,7 +157,6 @@ namespace Tests
 				oIde.OpenSample();
 				AddInHost oAddIn = oIde.LoadArxAddInWiz7();
 				ConfigItems oItems = new ConfigItems();
-				oItems.ConfigXMLDocument = null;
 				oItems.SetConfigItem("Autodesk/Wizards/ObjectARX/Helps/First", "", "");
 
 				// No help file: the user is asked for one, and a cancel ends quietly

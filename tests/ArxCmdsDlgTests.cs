@@ -18,10 +18,15 @@ namespace Tests
 	public class ArxCmdsDlgTests
 	{
 		/// <summary>Opens the dialog's lists and its saving to the tests.</summary>
-		private class TestDlg : ArxCmdsDlg
+		internal class TestDlg : ArxCmdsDlg
 		{
 			public TestDlg(_DTE oDte, ref Array defs) : base(oDte, ref defs) { OnLoad(EventArgs.Empty); }
 			public void Save() { SaveDataFromControl(); }
+			/// <summary>Runs a menu command of the dialog on the selected row.</summary>
+			public void Run(string sHandler)
+			{
+				typeof(ArxCmdsDlg).GetMethod(sHandler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(this, new object[] { null, EventArgs.Empty });
+			}
 			public ListViewItem Row(string sList, string sText)
 			{
 				ListView oList = (ListView)typeof(ArxCmdsDlg).GetField(sList, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this);

@@ -68,6 +68,54 @@ namespace Tests
 		}
 
 		[Fact]
+		public void DuplicatedRowsAreWrittenWithTheirHandlers()
+		{
+			using (Ide oIde = new Ide())
+			{
+				oIde.OpenSample();
+				oIde.Select("ArxProject");
+				TestArxCmds oCmds = new TestArxCmds(oIde.Dte.As<_DTE>());
+				Array defs = new object[] { oCmds.Read() };
+				ArxCmdsDlgTests.TestDlg oDlg = new ArxCmdsDlgTests.TestDlg(oIde.Dte.As<_DTE>(), ref defs);
+				oDlg.Show();
+				oDlg.Row("CommandList", "DrawCircle").Selected = true;
+				oDlg.Run("CommandList_DuplicateArxCommand");
+				oDlg.Row("AdsSymbolList", "circlearea").Selected = true;
+				oDlg.Run("AdsSymbolList_DuplicateAdsSymbol");
+				oDlg.Save();
+				oCmds.Write();
+
+				string sText = File.ReadAllText(Path.Combine(oIde.Folder, "Sample", "ArxProject", "acrxEntryPoint.cpp"));
+				Assert.Contains("\nACED_ARXCOMMAND_ENTRY_AUTO(CArxProjectApp, AdskSample, DrawCircle0, DrawCircleLocal0, ", sText);
+				Assert.Contains("static void AdskSampleDrawCircle0", sText);
+				Assert.Contains("\nACED_ADSSYMBOL_ENTRY_AUTO(CArxProjectApp, circlearea0, false)", sText);
+				Assert.Contains("static int ads_circlearea0", sText);
+				oDlg.Dispose();
+			}
+		}
+
+		[Fact]
+		public void RewrittenLastMacroKeepsItsLine()
+		{
+			using (Ide oIde = new Ide())
+			{
+				oIde.OpenSample();
+				oIde.Select("ArxTools");
+				TestArxCmds oCmds = new TestArxCmds(oIde.Dte.As<_DTE>());
+				ArxCmdDefs oDefs = oCmds.Read();
+				ArxCmdData oMeasure = oDefs.FindGroup("AdskTools").FindCommand("Measure");
+				oMeasure.internationalName = "Gauge";
+				oMeasure.cmdState |= ArxCmdData.CommandState.Renamed;
+				oDefs.FindGroup("AdskTools").AddCommand("_MyCommand1", "MyCommand1").cmdState = ArxCmdData.CommandState.New;
+				oCmds.Write();
+
+				string sText = File.ReadAllText(Path.Combine(oIde.Folder, "Sample", "ArxTools", "acrxEntryPoint.cpp"));
+				Assert.Contains("IMPLEMENT_ARX_ENTRYPOINT(CArxToolsApp)\n\nACED_ARXCOMMAND_ENTRY_AUTO(CArxToolsApp, AdskTools, Gauge, MeasureLocal, ACRX_CMD_MODAL, NULL)\nACED_ARXCOMMAND_ENTRY_AUTO(CArxToolsApp, AdskTools, _MyCommand1,", sText);
+				Assert.Equal(new[] { "Gauge", "_MyCommand1" }, oCmds.Read().FindGroup("AdskTools").commands.Cast<ArxCmdData>().Select(c => c.internationalName));
+			}
+		}
+
+		[Fact]
 		public void EachSelectedProjectIsWrittenWithItsOwnClass()
 		{
 			using (Ide oIde = new Ide())

@@ -39,9 +39,8 @@ namespace Tests
 		private static TreeNode Explore(Ide oIde, bool bGrouped, out ClassExplorerCtrl oExplorer)
 		{
 			oIde.OpenSample();
-			ConfigItems oItems = new ConfigItems();
-			oItems.ConfigXMLDocument = null;
-			oItems.SetConfigItem("Autodesk/Wizards/ObjectARX/ClassExplorer/CategorizeMembers", "", bGrouped.ToString());
+			Ide.DropSettingsDocument();
+			new ConfigItems().SetConfigItem("Autodesk/Wizards/ObjectARX/ClassExplorer/CategorizeMembers", "", bGrouped.ToString());
 			oExplorer = new ClassExplorerCtrl { Dock = DockStyle.Fill };
 			Form oForm = new Form { Size = new Size(400, 600) };
 			oForm.Controls.Add(oExplorer);

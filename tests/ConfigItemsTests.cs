@@ -29,7 +29,7 @@ namespace Tests
 			sUserFile = Path.Combine(sRoot, "Autodesk", "Tools", "settings.xml");
 
 			// The document is shared by all instances: start each test from the file
-			new ConfigItems().ConfigXMLDocument = null;
+			Ide.DropSettingsDocument();
 		}
 
 		private XmlNode FileNode(string sXPath)

@@ -87,6 +87,23 @@ namespace Tests
 			return AddInHost.Load(Dte, Path.Combine(sCopy, "DebugAttach.dll"));
 		}
 
+		private static ConfigItemsLib.ConfigItems sSettings;
+
+		/// <summary>
+		/// ConfigItems keeps one document and file name for the process, and each instance saves
+		/// the document when it is collected: the document is dropped before the file name is that
+		/// of this machine, and what was collected is finalized now, not amid a test.
+		/// </summary>
+		public static void DropSettingsDocument()
+		{
+			if (sSettings == null)
+				sSettings = new ConfigItemsLib.ConfigItems();
+			sSettings.ConfigXMLDocument = null;
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+			sSettings.reset();
+		}
+
 		public string SettingsFile
 		{
 			get { return Path.Combine(Folder, "AppData", "Autodesk", "Tools", "settings.xml"); }
@@ -104,8 +121,7 @@ namespace Tests
 		/// </summary>
 		public AddInHost LoadArxAddInWiz7(params string[] settings)
 		{
-			// ConfigItems keeps one document for the process: this machine's file is read anew
-			new ConfigItemsLib.ConfigItems().ConfigXMLDocument = null;
+			DropSettingsDocument();
 			Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile));
 			XmlDocument oSettings = new XmlDocument();
 			oSettings.Load(Path.Combine(Environment.CurrentDirectory, "settings.xml"));

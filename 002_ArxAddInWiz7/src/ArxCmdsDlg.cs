@@ -551,6 +551,7 @@ namespace ArxAddInWiz7 {
 			ListViewItem itemSel = CommandList.SelectedItems[0];
 			ArxCmdData cmdOld = (ArxCmdData)itemSel.Tag;
 			ArxCmdData cmdNew = new ArxCmdData(ref cmdOld);
+			cmdNew.cmdState = ArxCmdData.CommandState.New;
 			// Numbering starts at 0 and is appended to the old names. "FOO" becomes "FOO0", or
 			// "FOO1" if "FOO0" is taken. Only the international name is checked, and only in the
 			// old group.
@@ -635,6 +636,7 @@ namespace ArxAddInWiz7 {
 			ListViewItem itemSel = AdsSymbolList.SelectedItems[0];
 			ArxAdsData adsOld = (ArxAdsData)itemSel.Tag;
 			ArxAdsData adsNew = new ArxAdsData(ref adsOld);
+			adsNew.cmdState = ArxAdsData.CommandState.New;
 			int index = 0;
 			while (true) {
 				// Symbol names get a numeric suffix from 0 upward until FindAdsSymbol finds no

@@ -17,7 +17,10 @@ namespace XmlConfigurator
 	{
 		private static CultureInfo mUSCulture = new CultureInfo("en-US");
 
-		private ConfigItems mItems = new ConfigItems();
+		/// <summary>
+		/// One for all: a collected ConfigItems saves the document from the finalizer thread.
+		/// </summary>
+		private static ConfigItems mItems = new ConfigItems();
 
 		/// <summary>
 		/// The names are those of the add-in; the file is ConfigItems' whatever they are.

@@ -2,7 +2,9 @@
  * The IDE's stand-in: the text of the files. Each file's text is a buffer kept in memory and
  * written to disk on every change; edit points, text points and selections are offsets into it,
  * 1-based as the IDE counts them (a line end is one character), and follow the edits made before
- * them. FindPattern takes .NET regular expressions, with ^ and $ matching at each line.
+ * them. FindPattern takes .NET regular expressions, with ^ and $ matching at each line; as in the
+ * IDE, a match stays within a line unless the pattern names a line break, so there \s is a line's
+ * white space (space, tab, form feed, vertical tab), not a line break.
  */
 using System;
 using System.Collections.Generic;
@@ -156,6 +158,8 @@ namespace VisualStudio
 		{
 			if ((flags & (int)vsFindOptions.vsFindOptionsRegularExpression) == 0)
 				sPattern = Regex.Escape(sPattern);
+			else
+				sPattern = Regex.Replace(sPattern, @"(?<!\\)((?:\\\\)*)\\s", @"$1[ \t\f\v]");
 			RegexOptions eOptions = RegexOptions.Multiline;
 			if ((flags & (int)vsFindOptions.vsFindOptionsMatchCase) == 0)
 				eOptions |= RegexOptions.IgnoreCase;
