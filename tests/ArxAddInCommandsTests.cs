@@ -70,20 +70,27 @@ namespace Tests
 			}
 		}
 
-		private static string LiveUpdateStatus(Ide oIde, string sInstructions)
+		/// <summary>
+		/// What the update dialog that oOpen opens says, its download sent through the proxy
+		/// setting to the update server's stand-in here, serving the instructions (none: the
+		/// server is down). The setting is put back.
+		/// </summary>
+		private static string LiveUpdateStatus(string sInstructions, Action oOpen)
 		{
 			LiveUpdateServer oServer = null;
 			if (sInstructions != null)
 			{
-				string sFolder = Path.Combine(oIde.Folder, "server");
+				string sFolder = Path.Combine(Environment.CurrentDirectory, "installs", "server");
 				Directory.CreateDirectory(Path.Combine(sFolder, "liveupdate"));
 				File.WriteAllText(Path.Combine(sFolder, "liveupdate", "devcon.txt"), sInstructions);
 				oServer = new LiveUpdateServer(8181, sFolder);
 				oServer.Start();
 			}
+			IWebProxy oProxy = WebRequest.DefaultWebProxy;
+			WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", 8181);
 			try
 			{
-				oIde.Run("ArxAddInWiz7.Connect.LiveUpdate");
+				oOpen();
 				LiveUpdateDlg oDlg = Application.OpenForms.OfType<LiveUpdateDlg>().Last();
 				Label oStatus = oDlg.Controls.OfType<Label>().First();
 				Assert.True(Ide.WaitFor(() => oStatus.Text != "Looking for updates..."));
@@ -93,6 +100,7 @@ namespace Tests
 			}
 			finally
 			{
+				WebRequest.DefaultWebProxy = oProxy;
 				if (oServer != null)
 					oServer.Stop();
 			}
@@ -103,16 +111,16 @@ namespace Tests
 		{
 			using (Ide oIde = new Ide())
 			{
-				WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", 8181);
 				AddInHost oAddIn = oIde.LoadArxAddInWiz7("LiveUpdate/LastDate", Ide.Date(40));
+				Action oCommand = () => oIde.Run("ArxAddInWiz7.Connect.LiveUpdate");
 
-				Assert.StartsWith("A newer version (4, 0, 0, 1) is available", LiveUpdateStatus(oIde,
-					"[ARX Wizards for AutoCAD 2005]\nVersion=9, 0, 0, 0\n[ARX Wizards for AutoCAD 2006]\nVersion=4, 0, 0, 1\nUrl=http://updates.example/x.msi\n"));
+				Assert.StartsWith("A newer version (4, 0, 0, 1) is available", LiveUpdateStatus(
+					"[ARX Wizards for AutoCAD 2005]\nVersion=9, 0, 0, 0\n[ARX Wizards for AutoCAD 2006]\nVersion=4, 0, 0, 1\nUrl=http://updates.example/x.msi\n", oCommand));
 				oAddIn.Shutdown();
 				Assert.Equal(Ide.Date(0), Setting(oIde, "LiveUpdate/LastDate"));
 
-				Assert.StartsWith("Your version (4, 0, 0, 0) is up to date", LiveUpdateStatus(oIde, "[ARX Wizards for AutoCAD 2006]\nVersion=4, 0, 0, 0\n"));
-				Assert.StartsWith("The update server could not be reached", LiveUpdateStatus(oIde, null));
+				Assert.StartsWith("Your version (4, 0, 0, 0) is up to date", LiveUpdateStatus("[ARX Wizards for AutoCAD 2006]\nVersion=4, 0, 0, 0\n", oCommand));
+				Assert.StartsWith("The update server could not be reached", LiveUpdateStatus(null, oCommand));
 			}
 		}
 
@@ -127,12 +135,12 @@ namespace Tests
 			};
 			int iOpen = Application.OpenForms.OfType<LiveUpdateDlg>().Count();
 
-			// Due after 7 days: the dialog opens and the try is stored
-			using (Ide oIde = Load(new[] { "LiveUpdate/Frequency", "7", "LiveUpdate/LastDate", Ide.Date(10), "LiveUpdate/LastTry", Ide.Date(1) }))
-			{
-				Assert.Equal(iOpen + 1, Application.OpenForms.OfType<LiveUpdateDlg>().Count());
-				Assert.Equal(Ide.Date(0), Setting(oIde, "LiveUpdate/LastTry"));
-			}
+			// Due after 7 days: the dialog opens and asks the update server, and the try is stored
+			Ide oDue = null;
+			Assert.StartsWith("Your version (4, 0, 0, 0) is up to date", LiveUpdateStatus("[ARX Wizards for AutoCAD 2006]\nVersion=4, 0, 0, 0\n",
+				() => oDue = Load(new[] { "LiveUpdate/Frequency", "7", "LiveUpdate/LastDate", Ide.Date(10), "LiveUpdate/LastTry", Ide.Date(1) })));
+			using (oDue)
+				Assert.Equal(Ide.Date(0), Setting(oDue, "LiveUpdate/LastTry"));
 			// Tried today, or not due yet: nothing
 			using (Ide oIde = Load(new[] { "LiveUpdate/LastDate", Ide.Date(200), "LiveUpdate/LastTry", Ide.Date(0) }))
 				Assert.Empty(oIde.MessageBoxes);
@@ -144,9 +152,7 @@ namespace Tests
 				Assert.Equal(new[] { "LiveUpdate" }, oIde.MessageBoxes);
 				Assert.Equal(Ide.Date(1), Setting(oIde, "LiveUpdate/LastTry"));
 			}
-			Assert.Equal(iOpen + 1, Application.OpenForms.OfType<LiveUpdateDlg>().Count());
-			foreach (Form oDlg in Application.OpenForms.OfType<LiveUpdateDlg>().ToList())
-				oDlg.Close();
+			Assert.Equal(iOpen, Application.OpenForms.OfType<LiveUpdateDlg>().Count());
 		}
 
 		[Fact]

@@ -100,8 +100,12 @@ namespace Tests
 				Assert.Equal(dbgDebugMode.dbgDesignMode, oIde.Dte.Debugger.CurrentMode);
 
 				oIde.Run("Debug.Start");
+				id = oIde.Dte.Debugger.DebuggedProcesses.List.Single().ProcessID;
 				oIde.Run("Debug.DetachAll");
 				Assert.EndsWith("Detached from AutoCAD...", oIde.Pane(Pane));
+				// The detach leaves it running: it is ended here, as a start attaches to the first
+				// acad.exe it finds
+				System.Diagnostics.Process.GetProcessById(id).Kill();
 
 				oIde.Run("Debug.Start");
 				System.Diagnostics.Process.GetProcessById(oIde.Dte.Debugger.DebuggedProcesses.List.Single().ProcessID).Kill();

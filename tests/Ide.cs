@@ -90,9 +90,8 @@ namespace Tests
 		private static ConfigItemsLib.ConfigItems sSettings;
 
 		/// <summary>
-		/// ConfigItems keeps one document and file name for the process, and each instance saves
-		/// the document when it is collected: the document is dropped before the file name is that
-		/// of this machine, and what was collected is finalized now, not amid a test.
+		/// ConfigItems' one document is dropped before its file name is this machine's, and what
+		/// was collected saves it, being finalized, now and not amid a test.
 		/// </summary>
 		public static void DropSettingsDocument()
 		{
@@ -122,7 +121,6 @@ namespace Tests
 		public AddInHost LoadArxAddInWiz7(params string[] settings)
 		{
 			DropSettingsDocument();
-			Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile));
 			XmlDocument oSettings = new XmlDocument();
 			oSettings.Load(Path.Combine(Environment.CurrentDirectory, "settings.xml"));
 			oSettings.SelectSingleNode("//LiveUpdate/LastTry").InnerText = Date(0);
@@ -191,8 +189,9 @@ namespace Tests
 		public void Dispose()
 		{
 			mBoxes.Stop();
-			foreach (System.Diagnostics.Process oAcad in System.Diagnostics.Process.GetProcessesByName("acad"))
-				oAcad.Kill();
+			// The processes this IDE's debugger launched or attached to, and no other
+			foreach (ProcessModel oProcess in Dte.Debugger.DebuggedProcesses.List.Where(p => p.IsRunning))
+				System.Diagnostics.Process.GetProcessById(oProcess.ProcessID).Kill();
 			try
 			{
 				Directory.Delete(Folder, true);

@@ -354,6 +354,7 @@ namespace ArxAddInWiz7
 					////// Show the corresponding code for the command double clicked ?
 					string name ;
 					Project project ;
+					ArxCmdDefs cmdDefs ;
 					name = "" ;
 					project = null ;
 					// When no command was double-clicked, adsDblClick is dereferenced. If neither
@@ -361,18 +362,19 @@ namespace ArxAddInWiz7
 					// success after the definitions were written.
 					if (dlg.cmdDblClick != null)
 					{
+						cmdDefs = dlg.cmdDblClick.group.cmdDefs ;
 						project = dlg.cmdDblClick.group.cmdDefs.project ;
 						name = dlg.cmdDblClick.group.name + dlg.cmdDblClick.internationalName ;
 					}
 					else
 					{
+						cmdDefs = dlg.adsDblClick.cmdDefs ;
 						project = dlg.adsDblClick.cmdDefs.project ;
 						name = "ads_" + dlg.adsDblClick.symbolName ;
 					}
 					VCCodeModel vcCodeModel = project.CodeModel as VCCodeModel ;
 					// The handler is looked up by its fully qualified name, appClassName::name.
 					// The name must therefore be built exactly as ImplCommandHandler built it.
-					ArxCmdDefs cmdDefs = (dlg.cmdDblClick != null ? dlg.cmdDblClick.group.cmdDefs : dlg.adsDblClick.cmdDefs) ;
 					CodeElement classElement = vcCodeModel.CodeElementFromFullName (cmdDefs.appClassName + "::" + name).Item (1) ;
 					if (classElement != null)
 					{

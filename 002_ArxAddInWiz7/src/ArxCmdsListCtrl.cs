@@ -105,13 +105,6 @@ namespace ArxAddInWiz7
 			EditCell(editItem, editCol);
 		}
 
-		protected override void Dispose(bool disposing)
-		{
-			if (disposing)
-				editTimer.Dispose();
-			base.Dispose(disposing);
-		}
-
 		/// <summary>
 		/// Mono keeps a ListView's own item area above the controls added to it, so a shown
 		/// editor's window is raised above it there; Windows needs nothing.

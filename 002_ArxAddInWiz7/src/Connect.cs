@@ -46,7 +46,7 @@ namespace ArxAddInWiz7
 		private const int VK_RMENU = 0xA5;
 
 		/// <summary>
-		/// HTML Help commands; only HH_DISPLAY_TOPIC is passed in this class.
+		/// HTML Help commands; HH_DISPLAY_TOPIC and HH_DISPLAY_INDEX are passed in this class.
 		/// </summary>
 		private const int HH_DISPLAY_TOPIC  = 0x0000;
 		private const int HH_DISPLAY_INDEX  = 0x0002;
@@ -83,7 +83,7 @@ namespace ArxAddInWiz7
         [System.Runtime.InteropServices.DllImport("user32.dll")] 
 		public static extern short GetKeyState(int nVirtKey);
         [System.Runtime.InteropServices.DllImport("gdi32.dll", EntryPoint="DeleteObject")]
-        public static extern int DeleteObject(IntPtr hObject);
+        public static extern int DeleteObject(int hObject);
         [System.Runtime.InteropServices.DllImport("olepro32.dll", EntryPoint="OleCreatePictureIndirect", ExactSpelling=false, PreserveSig=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
         internal static extern unsafe int OleCreatePictureIndirect(PICTDESC* pictdesc, System.Guid* iidref, bool own, 
             ref stdole.IPictureDisp picdisp_ptr);

@@ -30,7 +30,6 @@ namespace VisualStudio
 		void SolutionChanged();
 		void SyncSelection();
 		void ShowOptions();
-		void Exit();
 	}
 
 	public class Dte : Model
@@ -115,12 +114,6 @@ namespace VisualStudio
 			if (oElement != null)
 				return oElement.Kind + " " + oElement.FullName;
 			return ComProxy.Unwrap(o) is CodeModelModel ? "code model of " + ((CodeModelModel)ComProxy.Unwrap(o)).Parent.Name : Convert.ToString(o);
-		}
-
-		public void Quit()
-		{
-			if (View != null)
-				View.Exit();
 		}
 
 		public DocumentModel DocumentOf(TextBuffer oBuffer)

@@ -494,11 +494,6 @@ namespace VisualStudio
 			else
 				pages.ForEach(p => p.OnCancel());
 		}
-
-		public void Exit()
-		{
-			OnUi(Close);
-		}
 		#endregion
 	}
 }

@@ -254,11 +254,6 @@ namespace VisualStudio
 			}
 		}
 
-		public WindowModel Open(string sViewKind)
-		{
-			return DTE.OpenDocument(SourceFile).Window;
-		}
-
 		public void Remove()
 		{
 			ProjectModel oProject = SourceFile.Project;

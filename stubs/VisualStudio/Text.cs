@@ -67,15 +67,6 @@ namespace VisualStudio
 		{
 			Replace(0, Text.Length, sText);
 		}
-
-		public int LineOf(int index)
-		{
-			int iLine = 1;
-			for (int i = 0; i < index && i < Text.Length; i++)
-				if (Text[i] == '\n')
-					iLine++;
-			return iLine;
-		}
 	}
 
 	/// <summary>
@@ -102,7 +93,6 @@ namespace VisualStudio
 		public override Type ComType { get { return mComType; } }
 
 		public int AbsoluteCharOffset { get { return Index + 1; } }
-		public int Line { get { return Buffer.LineOf(Index); } }
 
 		public PointModel CreateEditPoint()
 		{

@@ -229,7 +229,6 @@ namespace VisualStudio
 		public string Path { get { return Dte.ToWindows(System.IO.Path.GetDirectoryName(Buffer.FilePath)) + "\\"; } }
 		public string Type { get { return "Text"; } }
 		public ProjectItemModel ProjectItem { get { return File.Item; } }
-		public WindowModel ActiveWindow { get { return Window; } }
 		public object Selection { get { return SelectionModel; } }
 		public Dte DTE { get { return Dte; } }
 

@@ -1,7 +1,7 @@
 /*
- * Stand-in for the Windows calls the add-ins make (kernel32, user32, gdi32, olepro32 and
- * hhctrl.ocx), which this machine lacks. The Mono dllmap config beside each add-in sends those
- * libraries' names here. LoadLibrary and FreeLibrary succeed; LoadBitmap gives a blank
+ * Stand-in for the Windows calls the add-ins make (kernel32, user32, olepro32 and hhctrl.ocx),
+ * which this machine lacks. The Mono dllmap config beside each add-in sends those libraries'
+ * names here. LoadLibrary and FreeLibrary succeed; LoadBitmap gives a blank
  * placeholder bitmap (a GDI+ bitmap of libgdiplus, which is what Mono takes for an HBITMAP);
  * OleCreatePictureIndirect makes no picture; GetKeyState reads the keyboard of the X display;
  * HtmlHelp prints what the help viewer would show.
@@ -11,8 +11,6 @@
 #include <stdio.h>
 
 #define HH_DISPLAY_TOPIC  0x0000
-#define HH_DISPLAY_INDEX  0x0002
-#define HH_KEYWORD_LOOKUP 0x000D
 
 /* What the IDE's module handles stand for: nothing is loaded. */
 intptr_t LoadLibrary(const char *sModule)
@@ -41,14 +39,6 @@ intptr_t LoadBitmap(intptr_t hInstance, intptr_t sName)
 	if (create)
 		create(16, 16, 0, 0x26200A /* PixelFormat32bppARGB */, NULL, &oBitmap);
 	return (intptr_t)oBitmap;
-}
-
-int DeleteObject(intptr_t hObject)
-{
-	int (*dispose)(void *) = gdiplus("GdipDisposeImage");
-	if (dispose && hObject)
-		dispose((void *)hObject);
-	return 1;
 }
 
 int OleCreatePictureIndirect(void *pPictDesc, void *pIid, int bOwn, void **ppPicture)
@@ -93,21 +83,13 @@ short GetKeyState(int iVirtKey)
 	return (keys[iCode / 8] & (1 << (iCode % 8))) ? (short)0x8000 : 0;
 }
 
-/* Prints the file, the command and the topic or keyword the viewer would show. */
+/* Prints the topic, or the index keyword (HH_DISPLAY_INDEX), the viewer would show. */
 int HtmlHelp(intptr_t hwndCaller, const char *sFile, int iCommand, intptr_t iData)
 {
-	switch (iCommand)
-	{
-	case HH_DISPLAY_TOPIC:
+	if (iCommand == HH_DISPLAY_TOPIC)
 		printf("HtmlHelp: display topic %s\n", sFile ? sFile : "(none)");
-		break;
-	case HH_DISPLAY_INDEX:
-	case HH_KEYWORD_LOOKUP:
+	else
 		printf("HtmlHelp: %s, index keyword '%s'\n", sFile ? sFile : "(none)", iData ? (const char *)iData : "");
-		break;
-	default:
-		printf("HtmlHelp: %s, command %d\n", sFile ? sFile : "(none)", iCommand);
-	}
 	fflush(stdout);
 	return 1;
 }
