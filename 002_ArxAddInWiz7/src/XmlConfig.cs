@@ -23,7 +23,7 @@ namespace XmlConfigurator
 		private static ConfigItems mItems = new ConfigItems();
 
 		/// <summary>
-		/// The names are those of the add-in; the file is ConfigItems' whatever they are.
+		/// The names stay for the callers; the file is ConfigItems' one.
 		/// </summary>
 		public XmlConfig(string company, string product, string baseName)
 		{

@@ -1,8 +1,8 @@
 /*
  * Stand-in for the Windows calls the add-ins make (kernel32, user32, olepro32 and hhctrl.ocx),
  * which this machine lacks. The Mono dllmap config beside each add-in sends those libraries'
- * names here. LoadLibrary and FreeLibrary succeed; LoadBitmap gives a blank
- * placeholder bitmap (a GDI+ bitmap of libgdiplus, which is what Mono takes for an HBITMAP);
+ * names here. LoadLibrary and FreeLibrary succeed; LoadBitmap gives a blank placeholder bitmap
+ * (a GDI+ bitmap of libgdiplus, which is what Mono takes for an HBITMAP);
  * OleCreatePictureIndirect makes no picture; GetKeyState reads the keyboard of the X display;
  * HtmlHelp prints what the help viewer would show.
  */
