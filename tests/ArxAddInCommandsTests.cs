@@ -223,7 +223,8 @@ namespace Tests
 				oIde.OpenSample();
 				AddInHost oAddIn = oIde.LoadArxAddInWiz7("GenerateAcadRx", "True");
 				Assert.True(Ide.WaitFor(() => oIde.Dte.Events.DebuggerEvents.HandlerCount("OnEnterRunMode") > 0));
-				oIde.Select("ArxProject");
+				// The startup project's modules, whichever project is selected
+				oIde.Select("DbxProject");
 				oIde.Run("Debug.Start");
 
 				string sDebug = Path.Combine(oIde.Folder, "Sample", "ArxProject", "Debug");

@@ -124,6 +124,10 @@ namespace Tests
 				oIde.Dte.SelectProjects(new[] { "ArxProject", "ArxTools" }.Select(oIde.Dte.SolutionModel.ProjectNamed));
 				TestArxCmds oCmds = new TestArxCmds(oIde.Dte.As<_DTE>());
 				oCmds.Read();
+				// The dialog opens while the editor shows a file of no project
+				oIde.Dte.OpenDocument(oIde.Dte.SolutionModel.ProjectNamed("ArxProject").Includes[0]);
+				Array defs = oCmds.Defs;
+				new ArxCmdsDlgTests.TestDlg(oIde.Dte.As<_DTE>(), ref defs).Dispose();
 				foreach (ArxCmdDefs oDefs in oCmds.Defs)
 				{
 					ArxCmdData oCmd = ((ArxCmdGroup)oDefs.arxCommandGroups[0]).commands.Cast<ArxCmdData>().First();

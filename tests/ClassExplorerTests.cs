@@ -3,9 +3,11 @@
  * base methods the root class overrides, and the overrides it writes.
  */
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using ArxAddInWiz7;
 using ConfigItemsLib;
@@ -86,6 +88,64 @@ namespace Tests
 				TreeNode oProject = Explore(oIde, false, out oExplorer);
 				oIde.Dte.SolutionModel.ProjectNamed("ArxProject").Files.First(f => f.Buffer.FilePath.EndsWith("MyEntity.h")).Item.Remove();
 				Assert.Equal(new[] { "CArxProjectApp" }, oProject.Nodes.Cast<TreeNode>().Select(n => n.Text));
+				oExplorer.Dispose();
+			}
+		}
+
+		[Fact]
+		public void ScrolledTreeFollowsTheFiles()
+		{
+			using (Ide oIde = new Ide())
+			{
+				ClassExplorerCtrl oExplorer;
+				TreeNode oProject = Explore(oIde, false, out oExplorer);
+				TreeNode oEntity = Open(oProject, "CMyEntity");
+				oExplorer.FindForm().Height = 150;
+				oProject.TreeView.TopNode = oProject.TreeView.Nodes[2];
+				Assert.NotSame(oProject, oProject.TreeView.TopNode);
+
+				VisualStudio.SourceFile oHeader = oIde.Dte.SolutionModel.ProjectNamed("ArxProject").Files.First(f => f.Buffer.FilePath.EndsWith("MyEntity.h"));
+				oHeader.Buffer.SetText(oHeader.Buffer.Text.Replace("public:", "public:\n\tvirtual void extra () ;"));
+				oIde.Dte.OpenDocument(oHeader).Save(null);
+				Assert.True(Ide.WaitFor(() => oEntity.Nodes.Cast<TreeNode>().Any(n => n.Text.StartsWith("void extra"))));
+
+				oHeader.Item.Remove();
+				Assert.Equal(new[] { "CArxProjectApp" }, oProject.Nodes.Cast<TreeNode>().Select(n => n.Text));
+				oExplorer.Dispose();
+			}
+		}
+
+		[Fact]
+		public void NodelessEventsAndAnEmptyTreeLeaveItAsItIs()
+		{
+			using (Ide oIde = new Ide())
+			{
+				ClassExplorerCtrl oExplorer;
+				TreeView oTree = Explore(oIde, false, out oExplorer).TreeView;
+				StringWriter oTrace = new StringWriter();
+				TextWriterTraceListener oListener = new TextWriterTraceListener(oTrace);
+				Trace.Listeners.Add(oListener);
+				try
+				{
+					// The Docs project has no node
+					VisualStudio.ProjectModel oDocs = oIde.Dte.SolutionModel.ProjectNamed("Docs");
+					oDocs.Files[0].Item.Remove();
+					oDocs.Name = "Manuals";
+					oIde.Dte.SolutionModel.Remove(oDocs);
+				}
+				finally
+				{
+					Trace.Listeners.Remove(oListener);
+				}
+				Assert.DoesNotContain("Exception", oTrace.ToString());
+				Assert.Equal(3, oTree.Nodes.Count);
+
+				// A right-click once the solution is closed
+				oIde.Dte.SolutionModel.Close();
+				Assert.Equal(0, oTree.Nodes.Count);
+				typeof(ContextMenu).GetMethod("OnPopup", BindingFlags.NonPublic | BindingFlags.Instance)
+					.Invoke(oTree.ContextMenu, new object[] { EventArgs.Empty });
+				Assert.Equal(0, oTree.ContextMenu.MenuItems.Count);
 				oExplorer.Dispose();
 			}
 		}

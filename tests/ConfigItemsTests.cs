@@ -4,6 +4,7 @@
  */
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Xml;
 using Microsoft.Win32;
 using ConfigItemsLib;
@@ -106,12 +107,51 @@ namespace Tests
 		}
 
 		[Fact]
-		public void FileThatCannotBeLoadedIsWrittenAnew()
+		public void InstancesKeepTheirOwnItemsOnOneDocument()
+		{
+			ConfigItems oFlag = new ConfigItems("Autodesk/Tools/Flag", "A flag", "True");
+			ConfigItems oCount = new ConfigItems("Autodesk/Tools/Count", "A count", "7");
+			Assert.Equal("Autodesk/Tools/Flag", oFlag.ConfigXMLXPath);
+			Assert.True(oFlag);
+			Assert.Equal(7, (int)oCount);
+
+			// Setting another item leaves the current one
+			oFlag.SetConfigItem("Autodesk/Tools/Count", "A count", "8");
+			Assert.True(oFlag);
+			Assert.Equal(8, (int)new ConfigItems("Autodesk/Tools/Count"));
+
+			// A collected instance does not save the document the live ones change
+			Collected();
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+			Assert.Null(FileNode("Autodesk/Tools/Count"));
+			GC.KeepAlive(oFlag);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static void Collected()
+		{
+			new ConfigItems().GetConfigItem("Autodesk/Tools/Installed");
+		}
+
+		[Fact]
+		public void FileThatCannotBeLoadedIsKeptAndAMissingOneWrittenAnew()
 		{
 			ConfigItems oItems = new ConfigItems();
-			File.WriteAllText(sUserFile, "not xml");
+			string sBroken = "<Autodesk><Tools><Installed description=\"seed\">yes & no</Installed></Tools></Autodesk>";
+			File.WriteAllText(sUserFile, sBroken);
+			Assert.Throws<XmlException>(() => oItems.GetConfigItem("Autodesk/Tools/Fresh", "New item", "dflt"));
+			Assert.Equal(sBroken, File.ReadAllText(sUserFile));
 
-			Assert.Equal("dflt", oItems.GetConfigItem("Autodesk/Tools/Fresh", "New item", "dflt"));
+			// Neither the user's file nor the wizard install: a read writes the file
+			File.Delete(sUserFile);
+			Registry.LocalMachine.DeleteSubKeyTree("Software\\Autodesk\\ObjectARX Wizards for AutoCAD 2004");
+			oItems = new ConfigItems();
+			// A path the file cannot be written with is an error
+			Assert.ThrowsAny<SystemException>(() => oItems.GetConfigItem("/Autodesk/Tools/Fresh", "New item", "dflt"));
+
+			File.Delete(sUserFile);
+			Assert.Equal("dflt", new ConfigItems().GetConfigItem("Autodesk/Tools/Fresh", "New item", "dflt"));
 			Assert.Equal("dflt", FileNode("Autodesk/Tools/Fresh").InnerText);
 			Assert.Null(FileNode("Autodesk/Tools/Installed"));
 			Assert.Equal("dflt", new ConfigItems().GetConfigItem("Autodesk/Tools/Fresh", "New item", ""));

@@ -67,7 +67,18 @@ namespace Tests
 		{
 			using (Ide oIde = Started())
 			{
-				oIde.Run("Debug.Start");
+				// An acad.exe that was running already is not the one attached
+				System.Diagnostics.Process oOther = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
+					Path.Combine(oIde.Folder, "acad", "acad.exe")) { UseShellExecute = false, WorkingDirectory = oIde.Folder });
+				try
+				{
+					oIde.Run("Debug.Start");
+					Assert.NotEqual(oOther.Id, oIde.Dte.Debugger.DebuggedProcesses.List.Single().ProcessID);
+				}
+				finally
+				{
+					oOther.Kill();
+				}
 
 				string sLog = File.ReadAllText(Path.Combine(oIde.Folder, "Sample", "ArxProject", "Debug", "acad.log"));
 				Assert.Contains("argument: /nologo", sLog);
@@ -103,8 +114,7 @@ namespace Tests
 				id = oIde.Dte.Debugger.DebuggedProcesses.List.Single().ProcessID;
 				oIde.Run("Debug.DetachAll");
 				Assert.EndsWith("Detached from AutoCAD...", oIde.Pane(Pane));
-				// The detach leaves it running: it is ended here, as a start attaches to the first
-				// acad.exe it finds
+				// The detach leaves it running: it is ended here
 				System.Diagnostics.Process.GetProcessById(id).Kill();
 
 				oIde.Run("Debug.Start");
@@ -173,6 +183,15 @@ namespace Tests
 				oIde.Run("Debug.Start");
 				Assert.Contains("Last Build process was not successful.", oIde.Pane(Pane));
 				Assert.Contains("1 failed", oIde.Pane("Build"));
+			}
+			// Another kind of startup project: a message, then the IDE's own start
+			using (Ide oIde = Started())
+			{
+				oIde.Dte.SolutionModel.StartupProject = "Docs";
+				oIde.Run("Debug.Start");
+				Assert.Equal(new[] { "ObjectARX DebugAttach - Startup Project: Docs" }, oIde.MessageBoxes);
+				Assert.Contains("Warning: Startup project is not a VC++ project", oIde.Pane(Pane));
+				Assert.Contains("Unable to start debugging", oIde.Pane("Debug"));
 			}
 			// In break mode the start goes on to the IDE, which resumes
 			using (Ide oIde = Started())

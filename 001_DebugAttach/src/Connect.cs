@@ -664,7 +664,7 @@ namespace DebugAttach
 				// system control color.
 				for (int i = 0; i < oBitmap.Width; i++)
 				{
-					for ( int j = 0 ; j < oBitmap.Width ; j++)
+					for ( int j = 0 ; j < oBitmap.Height ; j++)
 					{
 						if ( oBitmap.GetPixel(i,j) == Color.FromArgb(0,245,0))
 						{

@@ -244,7 +244,8 @@ namespace DebugAttach
 				return false;
 			}
 
-			poVcProj = (VCProject)goEnvProj.Object;
+			// Another kind of project, such as a managed one, gives null here
+			poVcProj = goEnvProj.Object as VCProject;
 
 			if ( poVcProj == null )
 			{
@@ -454,14 +455,14 @@ namespace DebugAttach
 
 			// Waiting until AutoCAD's input loop is idle before searching for it keeps the attach
 			// from happening while it is still starting up.
-			fWaitForAutoCADToInit();
+			fWaitForAutoCADToInit(oProcess);
 
-			// The attach targets the first local process whose name contains acad.exe;
-			// gbWeAttached records that this object attached, so OnEnterDesignMode can report the
+			// The attach targets the local process just started, found by its id; gbWeAttached
+			// records that this object attached, so OnEnterDesignMode can report the
 			// detach.
 			foreach ( Process oLocProc in goDte.Debugger.LocalProcesses)
 			{
-				if ( oLocProc.Name.IndexOf(kACADEXE) != -1)
+				if ( oLocProc.ProcessID == oProcess.Id)
 				{
 					fShowMsgInWindowPane("Attaching the debugger to acad.exe process");
 					oLocProc.Attach ();
@@ -470,6 +471,7 @@ namespace DebugAttach
 					break;
 				}
 			}
+			oProcess.Dispose();
 
 			// False even after attaching, so BeforeExecute cancels the default start and Visual
 			// Studio does not launch the project itself; the command is also cancelled when no
@@ -480,14 +482,12 @@ namespace DebugAttach
 		/// <summary>
 		/// Wait for AutoCAD to become idle after it has started
 		/// </summary>
-		private void fWaitForAutoCADToInit ()
+		private void fWaitForAutoCADToInit (System.Diagnostics.Process oAcadProcess)
 		{
 			
-			// Processes are looked up by the name without extension, and WaitForInputIdle blocks
-			// until the first one's message loop is idle; an empty result throws, which
-			// BeforeExecute catches and treats as a cancel.
-			System.Diagnostics.Process [] oAcadProcess = System.Diagnostics.Process.GetProcessesByName("acad");
-			oAcadProcess[0].WaitForInputIdle();
+			// WaitForInputIdle blocks until the started process's message loop is idle; a process
+			// that already ended throws, which BeforeExecute catches and treats as a cancel.
+			oAcadProcess.WaitForInputIdle();
 		}
 		/// <summary>
 		/// An error Messagebox
@@ -495,9 +495,9 @@ namespace DebugAttach
 		/// <param name="sMsg">Message to dispaly in the Messagebox</param>
 		private void fErrorMsgbox( string sMsg)
 		{
-			// The title takes the project name from goVCProj, so this relies on fGetStartUpProject
+			// The title takes the project name from goEnvProj, so this relies on fGetStartUpProject
 			// having set it; the same text is echoed to the pane, followed by the stopped notice.
-			MessageBox.Show(sMsg, "ObjectARX DebugAttach - Startup Project: " + goVCProj.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
+			MessageBox.Show(sMsg, "ObjectARX DebugAttach - Startup Project: " + goEnvProj.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
 			fShowMsgInWindowPane("Warning: " + sMsg);
 			fShowEndWarningMsg();
 		}

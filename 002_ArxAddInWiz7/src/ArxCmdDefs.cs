@@ -94,7 +94,7 @@ namespace ArxAddInWiz7
 			while ( myEnumerator.MoveNext() )
 			{
 				ArxAdsData adsSymb = (ArxAdsData) myEnumerator.Current;
-				if (adsSymb.cmdState != ArxAdsData.CommandState.Deleted || bIncludeDeletedSymb) list.Add(adsSymb);
+				if ((adsSymb.cmdState & ArxAdsData.CommandState.Deleted)==0 || bIncludeDeletedSymb) list.Add(adsSymb);
 			}
 			return list.Count;
 		}

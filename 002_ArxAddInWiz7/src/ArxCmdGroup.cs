@@ -103,7 +103,7 @@ namespace ArxAddInWiz7
 		}
 		public void DelCommand (string intName)
 		{
-			commands.Remove(intName);
+			commands.Remove(FindCommand(intName));
 		}
 		public bool IsDirty()
 		{
@@ -132,7 +132,7 @@ namespace ArxAddInWiz7
 			while ( myEnumerator.MoveNext() )
 			{
 				ArxCmdData acmd = (ArxCmdData) myEnumerator.Current;
-				if (acmd.cmdState!=ArxCmdData.CommandState.Deleted) i++;
+				if ((acmd.cmdState & ArxCmdData.CommandState.Deleted)==0) i++;
 			}
 			return i;
 		}
@@ -145,7 +145,7 @@ namespace ArxAddInWiz7
 			while ( myEnumerator.MoveNext() )
 			{
 				ArxCmdData acmd = (ArxCmdData) myEnumerator.Current;
-				if (acmd.cmdState!=ArxCmdData.CommandState.Deleted || bIncludeDeletedCmd) list.Add(acmd);
+				if ((acmd.cmdState & ArxCmdData.CommandState.Deleted)==0 || bIncludeDeletedCmd) list.Add(acmd);
 			}
 			return list.Count;
 		}

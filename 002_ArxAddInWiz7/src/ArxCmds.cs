@@ -651,13 +651,14 @@ namespace ArxAddInWiz7
 			if (!listboxDisplayed)
 			{
 				listboxDisplayed = true ;
+				listbox.ownercombo = null ;
 				Rectangle bounds = CalculateListboxBounds () ;
 				listbox.SetBounds (bounds.Left, bounds.Top, bounds.Width, bounds.Height) ;
 				listbox.Items.Clear () ;
 				listbox.Items.AddRange (Items) ;
-				// Selecting the current text fires OnSelectedValueChanged in the list box.
-				// ownercombo is assigned only afterwards, so that initial selection does not close
-				// the list straight away.
+				// Clearing and selecting the current text fire OnSelectedValueChanged in the list
+				// box. ownercombo is unset before and assigned only afterwards, so that they neither
+				// change the text nor close the list straight away.
 				listbox.SelectedItem = Text ;
 				listbox.ownercombo = this ;
 				listbox.Show () ;
@@ -704,6 +705,7 @@ namespace ArxAddInWiz7
 			RectangleF boundssF = new RectangleF (area.Left, area.Top, area.Width, area.Height) ;
 			SolidBrush brush = new SolidBrush (Color.Black) ;
 			e.Graphics.DrawString (Text, Font, brush, boundssF) ;
+			brush.Dispose () ;
 
 			// The button is a square as high as the control, drawn at its right edge. It shows
 			// pushed while the list is open.
@@ -727,6 +729,7 @@ namespace ArxAddInWiz7
 				Rectangle r = measureLabel.Bounds ;
 				ww = Math.Max (r.Width, ww) ;
 			}
+			measureLabel.Dispose () ;
 
 			////// Calculate size of ListBox (avoid internal scrollbar which would fall under BOA toolbar)
 			int delta = 2 * SystemInformation.BorderSize.Height ;
@@ -870,6 +873,7 @@ namespace ArxAddInWiz7
 				Rectangle r = measureLabel.Bounds ;
 				ww = Math.Max (r.Width, ww) ;
 			}
+			measureLabel.Dispose () ;
 
 			////// Calculate size of ListBox (avoid internal scrollbar which would fall under BOA toolbar)
 			int delta = 2 * SystemInformation.BorderSize.Height ;

@@ -941,7 +941,7 @@ namespace ArxAddInWiz7 {
 				projectList.Enabled = false;
 			}
 			else {
-				if (devenv.ActiveDocument != null) {
+				if (devenv.ActiveDocument != null && devenv.ActiveDocument.ProjectItem != null) {
 					int index = projectList.FindStringExact(devenv.ActiveDocument.ProjectItem.ContainingProject.Name);
 					if (index != -1)
 						projectList.SelectedIndex = index;

@@ -59,10 +59,6 @@ namespace ArxAddInWiz7
 		private ArrayList refreshStack = null;
 		private Thread refreshThread = null;
 
-		private TreeNode prjNode = null;
-		private TreeNode clsNode = null;
-		private TreeNode baseClsNode = null;
-
 		public delegate void RunPopulateSolution();
 		public delegate void RunPopulateProject(System.Windows.Forms.TreeNode treeNode);
 		public delegate void RunPopulateClass(System.Windows.Forms.TreeNode treeNode);
@@ -288,17 +284,16 @@ namespace ArxAddInWiz7
 		// Fill the Class Explorer Treeview with Projects Elements
 		public void PopulateProject(System.Windows.Forms.TreeNode node)
 		{
-			Thread thread = new Thread(new ThreadStart(this.PopulateProjectThread));
-			// The node is handed to the worker through a field, which the worker reads and passes
+			Thread thread = new Thread(new ParameterizedThreadStart(this.PopulateProjectThread));
+			// The node is handed to the worker as its start argument, which the worker passes
 			// back through Invoke to the UI-thread method.
-			prjNode = node;
 			thread.Name = "PopulateProject";
-			thread.Start();
+			thread.Start(node);
 		}
 
-		private void PopulateProjectThread()
+		private void PopulateProjectThread(object node)
 		{
-			object[] args = new object[] { prjNode };
+			object[] args = new object[] { node };
 			// Invoke blocks this worker thread until PopulateProjectExec has finished on the UI
 			// thread.
 			Invoke(new RunPopulateProject(this.PopulateProjectExec), args);
@@ -331,6 +326,9 @@ namespace ArxAddInWiz7
 		{
 			EnvDTE.Project project = (EnvDTE.Project)obj;
 			ClassExplorerTreeNode node = FindNode(null, project.Name, false);
+			// A project of a kind the tree does not list has no node
+			if (node == null)
+				return;
 
 			// Update existing Classes.
 			for (int i = 0; i < node.Nodes.Count; i++)
@@ -440,18 +438,17 @@ namespace ArxAddInWiz7
 
 		public void PopulateClass(System.Windows.Forms.TreeNode node)
 		{
-			Thread thread = new Thread(new ThreadStart(this.PopulateClassThread));
-			clsNode = node;
+			Thread thread = new Thread(new ParameterizedThreadStart(this.PopulateClassThread));
 			thread.Name = "PopulateClass";
-			thread.Start();
+			thread.Start(node);
 		}
 
 		// Populate Class node with its members
-		private void PopulateClassThread()
+		private void PopulateClassThread(object node)
 		{
 			try
 			{
-				object[] args = new object[] { clsNode };
+				object[] args = new object[] { node };
 				Invoke(new RunPopulateClass(this.PopulateClassExec), args);
 			}
 			catch
@@ -641,7 +638,7 @@ namespace ArxAddInWiz7
 						catch
 						{
 							child.Remove();
-							i--;
+							j--;
 							System.Diagnostics.Trace.WriteLine("Exception: UpdateClassExec #2");
 						}
 					}
@@ -756,7 +753,7 @@ namespace ArxAddInWiz7
 							else
 							{
 								child.NodeFont = regularFont;
-								child.ForeColor = classExplorer.TopNode.ForeColor;
+								child.ForeColor = classExplorer.ForeColor;
 							}
 						}
 					}
@@ -777,7 +774,7 @@ namespace ArxAddInWiz7
 						else
 						{
 							child.NodeFont = regularFont;
-							child.ForeColor = classExplorer.TopNode.ForeColor;
+							child.ForeColor = classExplorer.ForeColor;
 						}
 					}
 				}
@@ -804,16 +801,15 @@ namespace ArxAddInWiz7
 
 		public void PopulateBaseClass(System.Windows.Forms.TreeNode node)
 		{
-			Thread thread = new Thread(new ThreadStart(this.PopulateBaseClassThread));
-			baseClsNode = node;
+			Thread thread = new Thread(new ParameterizedThreadStart(this.PopulateBaseClassThread));
 			thread.Name = "PopulateBaseClass";
-			thread.Start();
+			thread.Start(node);
 		}
 
 		// Populate Basec Class node
-		private void PopulateBaseClassThread()
+		private void PopulateBaseClassThread(object node)
 		{
-			object[] args = new object[] { baseClsNode };
+			object[] args = new object[] { node };
 			Invoke(new RunPopulateBaseClass(this.PopulateBaseClassExec), args);
 		}
 
@@ -1282,6 +1278,10 @@ namespace ArxAddInWiz7
 					// Select top node
 					node = (ClassExplorerTreeNode)classExplorer.TopNode;
 
+			// An empty tree, as after the solution was closed, has no node and no menu
+			if (node == null)
+				return;
+
 			// Get node parent
 			ClassExplorerTreeNode parent = (ClassExplorerTreeNode)node.Parent;
 
@@ -1564,13 +1564,15 @@ namespace ArxAddInWiz7
 		public void OnProjectRemoved(EnvDTE.Project project)
 		{
 			ClassExplorerTreeNode node = FindNode(null, project.Name, false);
-			node.Remove();
+			if (node != null)
+				node.Remove();
 		}
 
 		public void OnProjectRenamed(EnvDTE.Project project, string OldName)
 		{
 			ClassExplorerTreeNode node = FindNode(null, OldName, false);
-			node.Text = project.Name;
+			if (node != null)
+				node.Text = project.Name;
 		}
 		#endregion
 
@@ -1702,14 +1704,14 @@ namespace ArxAddInWiz7
 		
 		#region Class Explorer Helper Function
 		/// <summary>
-		/// The search starts at the tree's top node, or at the first child of from, and walks
+		/// The search starts at the tree's first root node, or at the first child of from, and walks
 		/// siblings; it returns the first node whose text matches exactly, or null.
 		/// </summary>
 		private ClassExplorerTreeNode FindNode(TreeNode from, string name, bool bRecurs)
 		{
 			TreeNode node = null;
 			if (from == null)
-				node = classExplorer.TopNode;
+				node = classExplorer.Nodes.Count > 0 ? classExplorer.Nodes[0] : null;
 			else
 				node = from.FirstNode;
 
@@ -1734,7 +1736,7 @@ namespace ArxAddInWiz7
 		{
 			TreeNode node = null;
 			if (from == null)
-				node = classExplorer.TopNode;
+				node = classExplorer.Nodes.Count > 0 ? classExplorer.Nodes[0] : null;
 			else
 				node = from.FirstNode;
 
@@ -1783,7 +1785,7 @@ namespace ArxAddInWiz7
 
 			ClassExplorerTreeNode node = null;
 			if (from == null)
-				node = (ClassExplorerTreeNode)classExplorer.TopNode;
+				node = (ClassExplorerTreeNode)(classExplorer.Nodes.Count > 0 ? classExplorer.Nodes[0] : null);
 			else
 				node = (ClassExplorerTreeNode)from.FirstNode;
 
@@ -1813,7 +1815,7 @@ namespace ArxAddInWiz7
 
 			ClassExplorerTreeNode node = null;
 			if (from == null)
-				node = (ClassExplorerTreeNode)classExplorer.TopNode;
+				node = (ClassExplorerTreeNode)(classExplorer.Nodes.Count > 0 ? classExplorer.Nodes[0] : null);
 			else
 				node = (ClassExplorerTreeNode)from.FirstNode;
 
@@ -1899,7 +1901,7 @@ namespace ArxAddInWiz7
 				// The Visual Studio install folder comes from this registry value; on any failure
 				// an empty string is returned, so the wizard path stays relative.
 				RegistryKey theKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\VisualStudio\\7.0\\Setup\\VS");
-				vsPath = theKey.GetValue("ProductDir").ToString();
+				vsPath = Convert.ToString(theKey.GetValue("ProductDir"));
 				theKey.Close();
 			}
 			catch

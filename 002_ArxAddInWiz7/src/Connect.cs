@@ -3,7 +3,7 @@
  * eight commands; QueryStatus enables all but Code Finder, and Exec dispatches each by full name to a
  * wizard, gallery, tool window, update dialog, help topic, options page or about box. A background
  * thread calls ReConnectIDEEvents once a second. When the debugger launches a program and the
- * GenerateAcadRx setting is on, the dependency chain of the first active project is gathered
+ * GenerateAcadRx setting is on, the dependency chain of the first startup project is gathered
  * recursively and written as acad.rx in the debug working folder. The settings go through one
  * XmlConfig, on ConfigItems' file, which is saved on shutdown and on disconnection.
  */
@@ -656,9 +656,9 @@ namespace ArxAddInWiz7
 
 		protected void CreateAcadRx()
 		{
-			// Only the first of the active solution projects is used as the root.
-			System.Array arr = (System.Array) mApplicationObject.ActiveSolutionProjects;
-			Project prj = (Project) arr.GetValue(0);
+			// The launched program is the startup project's, so the first startup project is the root.
+			System.Array arr = (System.Array) mApplicationObject.Solution.SolutionBuild.StartupProjects;
+			Project prj = mApplicationObject.Solution.Projects.Item(arr.GetValue(0));
 			string list = GetDependancies(prj, "");
 			// An empty list means the root project is not a plugin, so no file is written.
 			if (list == "")

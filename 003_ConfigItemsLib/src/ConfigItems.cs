@@ -5,6 +5,7 @@ using Microsoft.Win32;
 using System.Xml.XPath;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
+using System.Threading;
 
 namespace ConfigItemsLib
 {
@@ -26,15 +27,16 @@ namespace ConfigItemsLib
 		public readonly int				InstanceID;
 		private static Int64			ClassInstanceCount = 0;
 		/// <summary>
-		/// All item state is static, so every instance shares one document, path, name and value. A
-		/// second instance's reset() clears the first one's current item.
+		/// The document and its file are static, so every instance shares them, and so is the flag
+		/// that the document changed. The current item's path, name, description and value are each
+		/// instance's own.
 		/// </summary>
 		private static	XmlDataDocument	m_configXMLDocument;
 		private static string			m_configXMLFileName;
-		private static string			m_configXMLXPath;
-		private static string			m_configItemName;
-		private static string			m_configItemDescription;
-		private static string			m_configItemValue;
+		private string					m_configXMLXPath;
+		private string					m_configItemName;
+		private string					m_configItemDescription;
+		private string					m_configItemValue;
 		private static bool				m_configItemChanged;
 
 		public static Int64 InstanceCount 
@@ -88,7 +90,7 @@ namespace ConfigItemsLib
 			reset();
 			InitializeComponent();
 			InstanceID = NextInstanceID++;
-			ClassInstanceCount++;
+			Interlocked.Increment(ref ClassInstanceCount);
 		}
 
 		public ConfigItems(IContainer container)
@@ -100,7 +102,7 @@ namespace ConfigItemsLib
 			container.Add(this);
 			InitializeComponent();
 			InstanceID = NextInstanceID++;
-			ClassInstanceCount++;
+			Interlocked.Increment(ref ClassInstanceCount);
 		}
 
 		public ConfigItems(string XMLXPath)
@@ -108,7 +110,7 @@ namespace ConfigItemsLib
 			reset();
 			InitializeComponent();
 			InstanceID = NextInstanceID++;
-			ClassInstanceCount++;
+			Interlocked.Increment(ref ClassInstanceCount);
 			GetConfigItem(XMLXPath);
 		}
 
@@ -117,7 +119,7 @@ namespace ConfigItemsLib
 			reset();
 			InitializeComponent();
 			InstanceID = NextInstanceID++;
-			ClassInstanceCount++;
+			Interlocked.Increment(ref ClassInstanceCount);
 			GetConfigItem(XMLXPath, configDescription, defaultValue);
 		}
 
@@ -141,21 +143,28 @@ namespace ConfigItemsLib
 					"Software\\Autodesk\\ObjectARX Wizards for AutoCAD 2004");
 
 				Directory.CreateDirectory(UserKey.GetValue("AppData") + @"\Autodesk\Tools");
-				File.Copy(ARXKey.GetValue("Path") + @"ArxAddInWiz7\settings.xml", m_configXMLFileName , true); 
+				// Without the wizard install there is nothing to copy: reading an item writes a new
+				// file
+				if (ARXKey != null)
+				{
+					File.Copy(ARXKey.GetValue("Path") + @"ArxAddInWiz7\settings.xml", m_configXMLFileName , true);
+					ARXKey.Close();
+				}
 			}
+			UserKey.Close();
 		}
  
 		/// <summary>
-		/// Saving runs from the finalizer with all errors swallowed. Unsaved changes are written
-		/// only when the GC collects the object, so call SaveConfigXMLFile to be sure they are
+		/// Saving runs from the finalizer of the last instance, with all errors swallowed, as no
+		/// other instance can then be changing the shared document. Unsaved changes are written
+		/// only when the GC collects that one, so call SaveConfigXMLFile to be sure they are
 		/// stored.
 		/// </summary>
 		~ConfigItems()
 		{
 			try
 			{
-				ClassInstanceCount--;
-				if (m_configXMLDocument != null)
+				if (Interlocked.Decrement(ref ClassInstanceCount) == 0 && m_configXMLDocument != null)
 				{
 					m_configXMLDocument.Save(ConfigXMLFileName);
 				}
@@ -281,8 +290,15 @@ namespace ConfigItemsLib
 				}
 				catch
 				{
-					// If the load fails, a fresh file holding only this one path is written over
-					// the old one, and the default is returned as the value.
+					// A file that is there but cannot be loaded keeps its settings: it is left as
+					// it is, the document stays unloaded and the error goes to the caller.
+					if (File.Exists(ConfigXMLFileName))
+					{
+						m_configXMLDocument = null;
+						throw;
+					}
+					// A missing file is written anew, holding only this one path, and the default
+					// is returned as the value.
 					return CreateConfigItemsFile(ConfigXMLFileName, XMLXPath, configDescription, defaultValue);
 				}
 
@@ -343,7 +359,9 @@ namespace ConfigItemsLib
 			if (myNode.InnerText != configValue)
 			{
 				myNode.InnerText = configValue;		// This is the value (not the default)
-				m_configItemValue = configValue;
+				// The value is this instance's only when it is the current item
+				if (XMLXPath == ConfigXMLXPath)
+					m_configItemValue = configValue;
 				
 				m_configItemChanged = true;
 			}
@@ -356,9 +374,9 @@ namespace ConfigItemsLib
 			ValidateConfigXPath(ref XMLXPath);
 			
 			//Create the config XML file using XPath given
+			XmlTextWriter xtrOutput = null;
 			try 
 			{
-				XmlTextWriter xtrOutput;
 				xtrOutput = new XmlTextWriter(XMLfileName, null);
 
 				xtrOutput.Formatting = Formatting.Indented;
@@ -410,9 +428,13 @@ namespace ConfigItemsLib
 			}
 			catch
 			{
-				// Marks the file name as unusable, so later saves to this name fail. The finalizer
-				// ignores that failure.
+				// Marks the file name as unusable, so later saves to this name fail. The document
+				// stays unloaded, the file is closed and the error goes to the caller.
 				ConfigXMLFileName = "*Invalid*";
+				m_configXMLDocument = null;
+				if (xtrOutput != null)
+					xtrOutput.Close();
+				throw;
 			}
 			return m_configItemValue = defaultValue;
 		}

@@ -165,7 +165,12 @@ namespace VisualStudio
 		public string FullName { get { return Dte.ToWindows(FilePath); } }
 		public string FileName { get { return FullName; } }
 		public string UniqueName { get { return Path.GetFileName(Path.GetDirectoryName(FilePath)) + "\\" + Path.GetFileName(FilePath); } }
-		public object Object { get { return mVCProject; } }
+		/// <summary>
+		/// A VC++ project's VCProject; another kind of project has an object of its own kind, which
+		/// no add-in reads, here a plain one.
+		/// </summary>
+		public object Object { get { return mVCProject ?? mOtherObject; } }
+		private readonly object mOtherObject = new object();
 		public CodeModelModel CodeModel { get { return mVCProject != null ? CodeModelModel : null; } }
 		public ProjectItemsModel ProjectItems { get { return new ProjectItemsModel(this); } }
 		public ConfigurationManagerModel ConfigurationManager { get { return new ConfigurationManagerModel(this); } }
