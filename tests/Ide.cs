@@ -90,16 +90,14 @@ namespace Tests
 		private static ConfigItemsLib.ConfigItems sSettings;
 
 		/// <summary>
-		/// ConfigItems' one document is dropped before its file name is this machine's, and what
-		/// was collected saves it, being finalized, now and not amid a test.
+		/// ConfigItems' one document is dropped before its file name is this machine's; the instance
+		/// kept here is never the last one, whose finalizer would save the document.
 		/// </summary>
 		public static void DropSettingsDocument()
 		{
 			if (sSettings == null)
 				sSettings = new ConfigItemsLib.ConfigItems();
 			sSettings.ConfigXMLDocument = null;
-			GC.Collect();
-			GC.WaitForPendingFinalizers();
 			sSettings.reset();
 		}
 
