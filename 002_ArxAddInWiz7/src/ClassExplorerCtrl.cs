@@ -1191,10 +1191,10 @@ namespace ArxAddInWiz7
 					VCCodeElement element = (VCCodeElement)codeClass;
 					Window window = null;
 
-					// The file is opened, or looked for, in the view kind identified by this GUID.
-					if (!mDte.ItemOperations.IsFileOpen(element.File, "{7651A701-06E5-11D1-8EBD-00A0C90F26EA}"))
+					// The file is opened, or looked for, in the code view.
+					if (!mDte.ItemOperations.IsFileOpen(element.File, Constants.vsViewKindCode))
 					{
-						window = mDte.ItemOperations.OpenFile(element.File, "{7651A701-06E5-11D1-8EBD-00A0C90F26EA}");
+						window = mDte.ItemOperations.OpenFile(element.File, Constants.vsViewKindCode);
 					}
 					else
 					{
@@ -1580,7 +1580,7 @@ namespace ArxAddInWiz7
 		// Projects events
 		public void OnItemAdded(EnvDTE.ProjectItem projectItem)
 		{
-			if (projectItem.Kind == "{6BB5F8EE-4483-11D3-8BCF-00C04F8EC28C}")
+			if (projectItem.Kind == Constants.vsProjectItemKindPhysicalFile)
 				refreshStack.Add(new RefreshThreadInfo(projectItem, vsCMElement.vsCMElementOther));
 		}
 
@@ -1596,7 +1596,7 @@ namespace ArxAddInWiz7
 			{
 				if (doc.ProjectItem != null)
 				{
-					if (doc.ProjectItem.Kind == "{6BB5F8EE-4483-11D3-8BCF-00C04F8EC28C}")
+					if (doc.ProjectItem.Kind == Constants.vsProjectItemKindPhysicalFile)
 						refreshStack.Add(new RefreshThreadInfo(doc.ProjectItem, vsCMElement.vsCMElementOther));
 				}
 			}
@@ -1605,7 +1605,7 @@ namespace ArxAddInWiz7
 				/* Ignore exception from getting project item. Can occur if new
 				 * break point or new document is added.
 				 */
-				if (doc.Kind == "{8E7B96A8-E33D-11D0-A6D5-00C04FB67F6A}")
+				if (doc.Kind == Constants.vsDocumentKindText)
 				{
 					// Saved documents that have no project item are remembered here, so that once
 					// Project.AddClass finishes their files can be queued for refresh.
@@ -1869,7 +1869,7 @@ namespace ArxAddInWiz7
 
 			// set up our params
 			object[] contextParams = new object[7];
-			contextParams[0] = "{0F90E1D1-4999-11D1-B6D1-00A0C90F2744}";	// Guid for VC Project type
+			contextParams[0] = Constants.vsWizardAddItem;	// Guid of the wizard type
 			contextParams[1] = proj.Name;
 			contextParams[2] = parent;
 			string projectName = proj.FullName;
