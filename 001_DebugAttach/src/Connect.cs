@@ -290,7 +290,7 @@ namespace DebugAttach
 					oDTECmd = oDTECmds.AddNamedCommand(mAddInInstance,
 														gsCmdName, gsCmdName, "Executes the command for DebugAttach", 
 														true, 59, ref oObj , 
-														1 + 2 );
+														(int)vsCommandStatus.vsCommandStatusSupported + (int)vsCommandStatus.vsCommandStatusEnabled );
 
 					// Placed after the last existing control, e.g. at index 1 on a new empty
 					// toolbar.

@@ -913,7 +913,7 @@ namespace ArxAddInWiz7
 				case vsCMElement.vsCMElementFunction:
 					VCCodeFunction function = (VCCodeFunction)memberElement;
 					// Determine the method type
-					int type = 3;
+					int type = methodIndex;
 					if (function.FunctionKind == vsCMFunction.vsCMFunctionConstructor)
 						type = constructorIndex;
 					else if ((int)function.FunctionKind == (int)vsCMFunction.vsCMFunctionDestructor)

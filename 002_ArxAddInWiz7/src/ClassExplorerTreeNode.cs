@@ -54,27 +54,27 @@ namespace ArxAddInWiz7
             {
             case ClassExplorerTreeNodeType.Error:
                 Text = szError;
-                ImageIndex = 22;
+                ImageIndex = ClassExplorerCtrl.errorIndex;
                 break;
             case ClassExplorerTreeNodeType.NoProject:
                 Text = szNoCppProject;
-                ImageIndex = 22;
+                ImageIndex = ClassExplorerCtrl.errorIndex;
                 break;
             case ClassExplorerTreeNodeType.Expandable:
                 Text = szLoadingNode;
-                ImageIndex = 0;
+                ImageIndex = ClassExplorerCtrl.expandableIndex;
                 break;
             case ClassExplorerTreeNodeType.BaseClasses:
                 Text = szBaseClasses;
-                ImageIndex = 2;
+                ImageIndex = ClassExplorerCtrl.baseIndex;
                 break;
             case ClassExplorerTreeNodeType.UnclassifiedMembers:
                 Text = szUnclassified;
-                ImageIndex = 23;
+                ImageIndex = ClassExplorerCtrl.methodGroup;
                 break;
             case ClassExplorerTreeNodeType.Category:
                 Text = "";
-                ImageIndex = 23;
+                ImageIndex = ClassExplorerCtrl.methodGroup;
                 break;
             }
             
@@ -88,7 +88,7 @@ namespace ArxAddInWiz7
         /// <summary>
         /// Project node. prj must not be null, since its Name is read before the body runs.
         /// </summary>
-        public ClassExplorerTreeNode(Project prj) : base(prj.Name, 0, 0)
+        public ClassExplorerTreeNode(Project prj) : base(prj.Name, ClassExplorerCtrl.projectIndex, ClassExplorerCtrl.projectIndex)
         {
             codeEltKind = 0;
             nodeType = ClassExplorerTreeNodeType.ProjectObjet;
@@ -100,7 +100,7 @@ namespace ArxAddInWiz7
         /// Code-element node. Only functions get a rebuilt display name; classes, bases and other
         /// kinds keep elt.Name from the base constructor.
         /// </summary>
-        public ClassExplorerTreeNode(CodeElement elt) : base(elt.Name, 1, 1)
+        public ClassExplorerTreeNode(CodeElement elt) : base(elt.Name, ClassExplorerCtrl.classIndex, ClassExplorerCtrl.classIndex)
         {
             codeEltKind = elt.Kind;
             nodeType = ClassExplorerTreeNodeType.VCObject;
@@ -230,7 +230,7 @@ namespace ArxAddInWiz7
         }
         
         /// <summary>
-        /// Display name for a node. Constructors, destructors, kind 0x200 and names containing
+        /// Display name for a node. Constructors, destructors and names containing
         /// ACRX_DECLARE_MEMBERS get a prototype without a return type. Other functions also show
         /// their return type. If reading the prototype fails, the plain name is used.
         /// </summary>
@@ -246,7 +246,6 @@ namespace ArxAddInWiz7
                         {
                             if (codeFct.FunctionKind == vsCMFunction.vsCMFunctionConstructor ||
                                 codeFct.FunctionKind == vsCMFunction.vsCMFunctionDestructor ||
-                                (int)codeFct.FunctionKind == 0x200 ||
                                 codeFct.Name.IndexOf("ACRX_DECLARE_MEMBERS") != -1)
                             {
                                 return codeFct.get_Prototype((int)vsCMPrototype.vsCMPrototypeParamTypes);
