@@ -80,7 +80,7 @@ namespace DebugAttach
 
 		private void fAddOutPutWin()
 		{
-			Window oWin = (Window )goDte.Windows.Item(EnvDTE.Constants.vsWindowKindOutput);
+			Window oWin = goDte.Windows.Item(EnvDTE.Constants.vsWindowKindOutput);
 			OutputWindow oOutWin = (OutputWindow) oWin.Object;
 			
 			// OutputWindowPanes.Item throws when no pane has that name; the empty catch turns that
@@ -149,9 +149,7 @@ namespace DebugAttach
 				if ( sName == null  && Guid == kStd97CmdID && ID == 769)
 				{
 					object argIn=null, argOut=null;
-					// The assignments inside the call also overwrite the local Guid and ID
-					// parameters, which are not read afterwards.
-					goDte.Commands.Raise( Guid = kStd97CmdID, ID = 255, ref argIn, ref argOut );
+					goDte.Commands.Raise( kStd97CmdID, 255, ref argIn, ref argOut );
 					flag = true;
 
 					return;
@@ -342,7 +340,7 @@ namespace DebugAttach
 			// attached, so the normal command runs against it.
 			Process oCurProc = goDte.Debugger.CurrentProcess;
 			// Already atached to acad
-			if ( oCurProc != null && goDte.Debugger.CurrentProcess.Name.IndexOf(kACADEXE) != -1)
+			if ( oCurProc != null && oCurProc.Name.IndexOf(kACADEXE) != -1)
 				return true;
 
 			// Returning false here cancels the command; a message box appears only if

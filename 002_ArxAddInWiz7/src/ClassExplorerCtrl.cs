@@ -478,9 +478,7 @@ namespace ArxAddInWiz7
 				baseClass.Nodes.Add(expNode);
 
 				// Get the class
-				CodeElement     myElement = classNode.getCodeElement();
-				VCCodeElement   myCodeElement = (VCCodeElement)myElement;
-				VCCodeClass     theClass = (VCCodeClass)myCodeElement;
+				VCCodeClass     theClass = (VCCodeClass)classNode.getCodeElement();
 
 				// Create Category Node in Method List.
 				if (bCategoryDisplay)
@@ -622,17 +620,13 @@ namespace ArxAddInWiz7
 
 						try
 						{
-							string        str = child.Text;
-
 							vsCMElement ct = child.getCodeElementKind();
 
 							if (ct == vsCMElement.vsCMElementFunction)
 							{
 								// Find functions
 								VCCodeFunction codeFunction = (VCCodeFunction)child.getCodeElement();
-								string         Prototype = CodeElementName((VCCodeElement)codeFunction);
-
-								child.Text = Prototype;
+								child.Text = CodeElementName(codeFunction);
 							}
 						}
 						catch
@@ -652,17 +646,13 @@ namespace ArxAddInWiz7
 
 					try
 					{
-						string        str = child.Text;
-
 						vsCMElement ct = child.getCodeElementKind();
 
 						if (ct == vsCMElement.vsCMElementFunction)
 						{
 							// Find functions
 							VCCodeFunction codeFunction = (VCCodeFunction)child.getCodeElement();
-							string         Prototype = CodeElementName((VCCodeElement)codeFunction);
-
-							child.Text = Prototype;
+							child.Text = CodeElementName(codeFunction);
 						}
 					}
 					catch
@@ -784,12 +774,8 @@ namespace ArxAddInWiz7
 		// Update Classes
 		private void UpdateClassExec(object obj)
 		{
-			// Get CodeElement
-			CodeElement     myElement = (CodeElement)obj;
-
 			// Get VCCodeClass
-			VCCodeElement   myCodeElement = (VCCodeElement)myElement;
-			VCCodeClass     theClass = (VCCodeClass)myCodeElement;
+			VCCodeClass     theClass = (VCCodeClass)obj;
 
 			// Find related to ClassNode.
 			ArrayList nodes = FindClassNodes(null, theClass);
@@ -821,12 +807,8 @@ namespace ArxAddInWiz7
 			ClassExplorerTreeNode node = (ClassExplorerTreeNode)treeNode.Parent;
 			treeNode.Nodes.Clear();
 
-			// Get Element
-			CodeElement myElement = node.getCodeElement();
-
 			// Get Class
-			VCCodeElement myCodeElement = (VCCodeElement)myElement;
-			VCCodeClass theClass = (VCCodeClass)myCodeElement;
+			VCCodeClass theClass = (VCCodeClass)node.getCodeElement();
 
 			try
 			{
@@ -885,7 +867,7 @@ namespace ArxAddInWiz7
 							// type, so their display text is the prototype with parameter types
 							// only.
 							if ((codeFunction.FunctionKind == vsCMFunction.vsCMFunctionConstructor) || 
-								(int)codeFunction.FunctionKind == (int)vsCMFunction.vsCMFunctionDestructor||
+								codeFunction.FunctionKind == vsCMFunction.vsCMFunctionDestructor||
 								(codeFunction.Name.IndexOf("ACRX_DECLARE_MEMBERS") != -1))
 							{
 								return codeFunction.get_Prototype((int)vsCMPrototype.vsCMPrototypeParamTypes);
@@ -916,7 +898,7 @@ namespace ArxAddInWiz7
 					int type = methodIndex;
 					if (function.FunctionKind == vsCMFunction.vsCMFunctionConstructor)
 						type = constructorIndex;
-					else if ((int)function.FunctionKind == (int)vsCMFunction.vsCMFunctionDestructor)
+					else if (function.FunctionKind == vsCMFunction.vsCMFunctionDestructor)
 						type = destructorIndex;
 					if (function.Access == vsCMAccess.vsCMAccessProtected)
 						type++;
@@ -1324,14 +1306,12 @@ namespace ArxAddInWiz7
 							if (parent.isRootClass())
 							{
 								// Create menu for Class method
-								contextMenuItemData = 
-									contextMenuItemData = CreateContextMenuFromXml(".//ClassExplorer/ContextMenu/Class/Method");
+								contextMenuItemData = CreateContextMenuFromXml(".//ClassExplorer/ContextMenu/Class/Method");
 							}
 							else
 							{
 								// Create menu for Base Class method
-								contextMenuItemData = 
-									contextMenuItemData = CreateContextMenuFromXml(".//ClassExplorer/ContextMenu/BaseClass/Method");
+								contextMenuItemData = CreateContextMenuFromXml(".//ClassExplorer/ContextMenu/BaseClass/Method");
 							}
 						}
 							break;

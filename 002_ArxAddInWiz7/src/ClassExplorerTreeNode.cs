@@ -107,8 +107,7 @@ namespace ArxAddInWiz7
             switch (codeEltKind)
             {
             case vsCMElement.vsCMElementFunction :
-                VCCodeFunction codeElt = (VCCodeFunction)elt;
-                Text = CodeElementName((VCCodeElement)codeElt);
+                Text = CodeElementName((VCCodeElement)elt);
                 break;
             case vsCMElement.vsCMElementClass:
             default:
@@ -191,7 +190,7 @@ namespace ArxAddInWiz7
                 }
 
                 if (codeEltKind == vsCMElement.vsCMElementClass || codeEltKind == vsCMElement.vsCMElementVCBase)
-                    return (CodeElement)parent;
+                    return parent;
                 VCCodeElements children = (VCCodeElements)parent.Children;
                 foreach (CodeElement elt in children)
                 {
@@ -221,9 +220,7 @@ namespace ArxAddInWiz7
         /// </summary>
         public CodeElement getRootClass()
         {
-            for (ClassExplorerTreeNode
-
-                parentNode = this; parentNode != null; parentNode = (ClassExplorerTreeNode)parentNode.Parent)
+            for (ClassExplorerTreeNode parentNode = this; parentNode != null; parentNode = (ClassExplorerTreeNode)parentNode.Parent)
                 if (parentNode.isRootClass())
                     return parentNode.getCodeElement();
             return null;

@@ -389,7 +389,7 @@ namespace ArxAddInWiz7
 						}
 						if ((activeText == null) || (activeText == ""))
 						{
-							HtmlHelp(IntPtr.Zero, strVal, (int)HH_DISPLAY_TOPIC, IntPtr.Zero);
+							HtmlHelp(IntPtr.Zero, strVal, HH_DISPLAY_TOPIC, IntPtr.Zero);
 						}
 						else
 						{
@@ -401,7 +401,7 @@ namespace ArxAddInWiz7
 							for (int i = 0; i < buffer.GetLength(0); i++)
 								Marshal.WriteByte(tmpPtr, i, buffer[i]);
 							Marshal.WriteByte(tmpPtr, buffer.GetLength(0), 0);
-							HtmlHelp(IntPtr.Zero, strVal, (int)HH_DISPLAY_INDEX, tmpPtr);
+							HtmlHelp(IntPtr.Zero, strVal, HH_DISPLAY_INDEX, tmpPtr);
 							Marshal.FreeCoTaskMem(tmpPtr);
 						}
 					}
@@ -445,7 +445,7 @@ namespace ArxAddInWiz7
 				// made before FreeLibrary unloads the module.
 				IntPtr bitmap = LoadBitmap(instance, (IntPtr)601);
 
-				Bitmap pic = System.Drawing.Image.FromHbitmap((IntPtr)bitmap);
+				Bitmap pic = System.Drawing.Image.FromHbitmap(bitmap);
 				FreeLibrary(instance);
 
 				stdole.IPictureDisp icon = null;
@@ -609,7 +609,7 @@ namespace ArxAddInWiz7
 			if (vcCfg == null)
 				return null;
 
-			BuildDependencies dep = ((_DTE) prj.DTE).Solution.SolutionBuild.BuildDependencies;
+			BuildDependencies dep = prj.DTE.Solution.SolutionBuild.BuildDependencies;
 			// The build dependency collection is 1-based; only the entry for this project is
 			// expanded.
 			for (int i=1; i <= dep.Count; i++)

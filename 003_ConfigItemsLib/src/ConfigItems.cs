@@ -209,37 +209,37 @@ namespace ConfigItemsLib
 
 		public static implicit operator Int32(ConfigItems configItem)
 		{ 
-			if (configItem.ConfigItemValue.Length == 0) return (Int32)0 ;
+			if (configItem.ConfigItemValue.Length == 0) return 0 ;
 			return Convert.ToInt32(configItem.ConfigItemValue);
 		}
 		
 		public static implicit operator UInt32(ConfigItems configItem)
 		{ 
-			if (configItem.ConfigItemValue.Length == 0) return (UInt32)0;
+			if (configItem.ConfigItemValue.Length == 0) return 0;
 			return Convert.ToUInt32(configItem.ConfigItemValue);
 		}
 		
 		public static implicit operator Int64(ConfigItems configItem)
 		{ 
-			if (configItem.ConfigItemValue.Length == 0) return (Int64) 0 ;
+			if (configItem.ConfigItemValue.Length == 0) return 0 ;
 			return Convert.ToInt64(configItem.ConfigItemValue);
 		}
 		
 		public static implicit operator UInt64(ConfigItems configItem)
 		{ 
-			if (configItem.ConfigItemValue.Length == 0) return (UInt64) 0 ;
+			if (configItem.ConfigItemValue.Length == 0) return 0 ;
 			return Convert.ToUInt64(configItem.ConfigItemValue);
 		}
 
 		public static implicit operator Int16(ConfigItems configItem)
 		{ 
-			if (configItem.ConfigItemValue.Length == 0) return (Int16) 0 ;
+			if (configItem.ConfigItemValue.Length == 0) return 0 ;
 			return Convert.ToInt16(configItem.ConfigItemValue);
 		}
 
 		public static implicit operator UInt16(ConfigItems configItem)
 		{ 
-			if (configItem.ConfigItemValue.Length == 0) return (UInt16) 0 ;
+			if (configItem.ConfigItemValue.Length == 0) return 0 ;
 			return Convert.ToUInt16(configItem.ConfigItemValue);
 		}
 
