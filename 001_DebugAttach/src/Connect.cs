@@ -543,17 +543,17 @@ namespace DebugAttach
 					return;
 
 				// Find the command button
-				Office.CommandBarButton oRunToolStripItem = null;
-				oRunToolStripItem = fReturnCmdButtonCtrl (gsCmdName);
+				Office.CommandBarButton oDeAtCmdButton = null;
+				oDeAtCmdButton = fReturnCmdButtonCtrl (gsCmdName);
 
-				if ( oRunToolStripItem == null)
+				if ( oDeAtCmdButton == null)
 					return;
 
 				// Change the image and the tooltip
-				oRunToolStripItem.Picture = goIcoEn;
+				oDeAtCmdButton.Picture = goIcoEn;
 				// Icon and tooltip are refreshed even when the listener is already on, so
 				// fSetFromXML can call this at startup without creating a second listener.
-				oRunToolStripItem.TooltipText = "Status: Enabled\nAllows debugging locked AutoCAD using F5";
+				oDeAtCmdButton.TooltipText = "Status: Enabled\nAllows debugging locked AutoCAD using F5";
 
 				// If Already Enabled Just return
 				if ( goDeAtt != null)
@@ -583,15 +583,15 @@ namespace DebugAttach
 					return;
 
 				// Find the command button
-				Office.CommandBarButton oRunToolStripItem = null;
-				oRunToolStripItem = fReturnCmdButtonCtrl (gsCmdName);
+				Office.CommandBarButton oDeAtCmdButton = null;
+				oDeAtCmdButton = fReturnCmdButtonCtrl (gsCmdName);
 
-				if ( oRunToolStripItem == null)
+				if ( oDeAtCmdButton == null)
 					return;
 
 				// Change the image and the tooltip
-				oRunToolStripItem.Picture = goIcoDis;
-				oRunToolStripItem.TooltipText = "Status: Disabled\nAllows debugging locked AutoCAD using F5";
+				oDeAtCmdButton.Picture = goIcoDis;
+				oDeAtCmdButton.TooltipText = "Status: Disabled\nAllows debugging locked AutoCAD using F5";
 
 				// If it was already disabled just return
 				if ( goDeAtt == null)

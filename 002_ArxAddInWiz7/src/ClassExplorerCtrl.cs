@@ -405,8 +405,8 @@ namespace ArxAddInWiz7
 			{
 				if (((classDef.Bases != null) && (classDef.Bases.Count > 0)))
 				{
-					foreach (VCCodeBase war in classDef.Bases)
-						q += " or @name = '" + war.Name + "'";
+					foreach (VCCodeBase codeBase in classDef.Bases)
+						q += " or @name = '" + codeBase.Name + "'";
 				}
 			}
 			catch

@@ -618,13 +618,13 @@ namespace ArxAddInWiz7
 				if (oneProj.Project.UniqueName != prj.UniqueName)
 					continue;
 
-				System.Array arr1 = (System.Array) oneProj.RequiredProjects;
-				for (int ds=0; ds < arr1.Length; ds++)
+				System.Array requiredProjects = (System.Array) oneProj.RequiredProjects;
+				for (int j=0; j < requiredProjects.Length; j++)
 				{
-					Project ds1 = (Project) arr1.GetValue(ds);
+					Project requiredProject = (Project) requiredProjects.GetValue(j);
 					// Example: if A requires B and B requires C, the result is
 					// "outC\r\noutB\r\noutA\r\n".
-					listDep = GetDependancies(ds1, listDep);
+					listDep = GetDependancies(requiredProject, listDep);
 				}
 			}
 
