@@ -1,6 +1,6 @@
 /*
- * Jobs A1 and D1: each add-in, loaded by the IDE's stand-in as at a first start, makes its toolbar
- * and its commands, and answers QueryStatus for them.
+ * Each add-in, loaded by the IDE's stand-in as at a first start, makes its toolbar and its
+ * commands, and answers QueryStatus for them.
  */
 using System.IO;
 using System.Linq;

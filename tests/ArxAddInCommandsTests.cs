@@ -1,6 +1,7 @@
 /*
- * Jobs A1 (start), A4 to A10 of ArxAddInWiz7, run through its Connect in the IDE stand-in, then
- * the date rules of the update check at load.
+ * ArxAddInWiz7's start, Code Gallery, Code Finder, LiveUpdate, ARX Help, options page, About box
+ * and acad.rx, run through its Connect in the IDE stand-in, then the date rules of the update check
+ * at load.
  */
 using System;
 using System.IO;

@@ -1,5 +1,5 @@
 /*
- * Job A2: the command macros of a wizard-made project are read from acrxEntryPoint.cpp through the
+ * The command macros of a wizard-made project are read from acrxEntryPoint.cpp through the
  * IDE stand-in's code model, changed as the commands editor changes them, and written back.
  */
 using System;

@@ -1,5 +1,5 @@
 /*
- * Job A3: the class explorer on the sample's code model, its tree, its "Group by Type" view, the
+ * The class explorer on the sample's code model, its tree, its "Group by Type" view, the
  * base methods the root class overrides, and the overrides it writes.
  */
 using System;

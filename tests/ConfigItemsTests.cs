@@ -1,5 +1,5 @@
 /*
- * Job C1: ConfigItems reads, creates, sets, converts and saves settings items. Each test gets its
+ * ConfigItems reads, creates, sets, converts and saves settings items. Each test gets its
  * own user folder and install folder, set in the registry as the OS and the installer would.
  */
 using System;

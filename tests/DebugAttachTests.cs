@@ -1,6 +1,6 @@
 /*
- * Jobs D2 to D6 of DebugAttach, run through the IDE stand-in's commands on the sample solution,
- * then the error branches of a debug start.
+ * DebugAttach's toggle, ninching, debug start, stop and exit, run through the IDE stand-in's
+ * commands on the sample solution, then the error branches of a debug start.
  */
 using System.IO;
 using System.Linq;
